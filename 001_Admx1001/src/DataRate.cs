@@ -1,0 +1,14 @@
+namespace Admx1001
+{
+    public enum DataRate
+    {
+        Eight = 8,
+        Sixteen = 16,
+        ThirtyTwo = 32,
+        SixtyFour = 64,
+        OneTwentyEight = 128,
+        TwoFiftySix = 256,
+        FiveHundredTwelve = 512,
+        OneThousandTwentyFour = 1024
+    };
+}

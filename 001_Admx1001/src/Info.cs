@@ -1,0 +1,10 @@
+namespace Admx1001
+{
+    public enum Info
+    {
+        INFO,
+        ERROR,
+        STATUS,
+        CMD
+    };
+}

@@ -1,0 +1,11 @@
+namespace Admx1001
+{
+    public enum MagnitudeUnit
+    {
+        VRMS,
+        Vpp,
+        Vp,
+        dBV,
+        dBFS
+    }
+}

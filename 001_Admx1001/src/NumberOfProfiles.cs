@@ -1,0 +1,10 @@
+namespace Admx1001
+{
+    public enum NumberOfProfiles
+    {
+        Two = 2,
+        Four = 4,
+        Eight = 8,
+        Sixteen = 16
+    }
+}

@@ -1,0 +1,12 @@
+namespace Admx1001
+{
+    public enum Sinc3DataRate
+    {
+        Eight = 8,
+        Sixteen = 16,
+        ThirtyTwo = 32,
+        SixtyFour = 64,
+        OneTwentyEight = 128,
+        TwoFiftySix = 256
+    };
+}

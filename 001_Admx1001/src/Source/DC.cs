@@ -1,0 +1,244 @@
+#region Using Directives
+using System;
+using System.Linq;
+#endregion
+
+namespace Admx1001.Source
+{
+  /// <summary>
+  ///   DC generates a Direct Current signal based on user defined output.
+  /// </summary>
+  public class DC : Tone
+  {
+    #region Constructors
+    /// <summary>
+    ///   Constructs DC with 1V and 0 duration.
+    /// </summary>
+    public DC()
+    {
+      isEnabled = false;
+      isValidated = false;
+      Magnitude = 1;
+      Duration = 0;
+      this.frequency = 0;
+    }
+
+    /// <summary>
+    ///   Constructs DC with specified magnitude in volts and duration.
+    /// </summary>
+    public DC(double magnitude, uint duration)
+    {
+      isEnabled = false;
+      isValidated = false;
+      Magnitude = magnitude;
+      Duration = duration;
+    }
+    #endregion
+
+    #region Member variables
+    private double magnitude;
+    private uint duration;
+    private bool isEnabled;
+    private bool isValidated;
+    #endregion
+
+    #region Properties
+    /// <summary>
+    ///   Get/Sets magnitude of signal from -5V to 5V in volts.
+    /// </summary>
+    public double Magnitude
+    {
+      get
+      {
+        return magnitude;
+      }
+
+      set
+      {
+        if (value <= 5 && value >= -5)
+        {
+          magnitude = value;
+          Log.AddMessage(MessageType.Status, 0, "");
+        }
+        else
+        {
+          Log.AddMessage(MessageType.Error, 0, string.Format("Magnitude = {0} is out of range", value));
+          throw new ArgumentException(string.Format("Magnitude = {0} is out of range", value));
+        }
+      }
+    }
+
+    /// <summary>
+    ///   Get/Sets duration of signal.
+    /// </summary>
+    public uint Duration
+    {
+      get
+      {
+        return duration;
+      }
+
+      set
+      {
+        uint rem = value;
+        rem = rem / 10;
+
+        if (value == 0)
+        {
+          duration = value;
+          cycles = 0;
+          Log.AddMessage(MessageType.Status, 0, "");
+        }
+        else if (rem <= 1048576 && rem >= 32)
+        {
+          duration = value;
+          cycles = 10;
+          Log.AddMessage(MessageType.Error, 0, "");
+        }
+        else
+        {
+          Log.AddMessage(MessageType.Error, 0, string.Format("Duration = {0} is out of range", value));
+          throw new ArgumentException(string.Format("Duration = {0} is out of range", value));
+        }
+      }
+    }
+
+    /// <summary>
+    ///   Get enabled status of DC.
+    /// </summary>
+    public bool IsEnabled
+    {
+      get
+      {
+        return isEnabled;
+      }
+    }
+    #endregion
+
+    #region Private methods
+    private void WriteParams()
+    {
+      uint sampleRate = duration;
+      sampleRate = sampleRate / 10;
+
+      const uint reservedMask = 0xA13B8600;
+      const uint sampleRateFreqLsw = 250000;
+      const uint sampleRateFreqMsw = 1000000000;
+
+      Sdp.WaitMs(100);
+
+      uint value = (uint)(1e6 * magnitude / Math.Sqrt(2));
+      Admx1001Spi.SpiWrite(0x40, value);
+      Admx1001Spi.SpiWrite(0x80, sampleRateFreqLsw);
+
+      Admx1001Spi.SpiWrite(0x44, sampleRateFreqMsw);
+      Admx1001Spi.SpiWrite(0x48, 0x00);
+      Admx1001Spi.SpiWrite(0x84, reservedMask);
+
+      value = 1;
+      Admx1001Spi.SpiWrite(0x88, value);
+
+      Sdp.WaitMs(100);
+
+      if (duration == 0)
+      {
+        Admx1001Spi.SpiWrite(0x4C, 0xFFFFFFFF);
+        Admx1001Spi.SpiWrite(0x50, 10000);
+      }
+      else
+      {
+        Admx1001Spi.SpiWrite(0x4C, 10);
+        Admx1001Spi.SpiWrite(0x50, sampleRate);
+      }
+
+      Admx1001Spi.SpiWrite(0x54, 0x40420F00);
+      Admx1001Spi.SpiWrite(0x58, 0);
+      Admx1001Spi.SpiWrite(0x5C, 0x01);
+    }
+    #endregion
+
+    #region Public methods
+    /// <summary>
+    ///   Enables DC signal.
+    /// </summary>
+    public override bool Enable()
+    {
+      isEnabled = true;
+      Waveform.InitGeneration();
+
+      if (!isValidated)
+      {
+        Validate();
+      }
+      
+      Admx1001Spi.SpiWrite(0x00, 0x05);
+
+      // Wait until idle
+      if (!Admx1001Spi.SpiWaitHigh(0x04, 0x04, 10))
+      {
+        return false;
+      }
+
+      GenerateWaveform();
+      Log.AddMessage(MessageType.Status, 1, "DC level generation successful");
+
+      return true;
+    }
+
+    /// <summary>
+    ///   Validates DC.
+    /// </summary>
+    public override void Validate()
+    {
+      WriteParams();
+      Tone.ValidateWaveform();
+    }
+
+    /// <summary>
+    ///   Loads DC from board.
+    /// </summary>
+    public override void Load()
+    {
+      isValidated = true;
+
+      uint value;
+      Admx1001Spi.SpiRead(0x40, out value);
+
+      // Gets RMS value
+      magnitude = (value * Math.Sqrt(2)) / 1e6;
+
+      uint cycle;
+      Admx1001Spi.SpiRead(0x4C, out cycle);
+
+      uint sampleRate;
+      Admx1001Spi.SpiRead(0x50, out sampleRate);
+
+      if (cycle == 0xFFFFFFFF)
+      {
+        duration = 0;
+      }
+      else
+      {
+        duration = (cycle * sampleRate * 1000000) / 1000000;
+      }
+    }
+
+    /// <summary>
+    ///   Disables DC.
+    /// </summary>
+    public override void Disable()
+    {
+      isEnabled = false;
+      base.Disable();
+    }
+
+    public override void GetProfileParams(out string Param1, out string Param2, out string Param3, out string Param4)
+    {
+      Param1 = Math.Round(Magnitude, 6).ToString();
+      Param2 = "";
+      Param3 = Duration.ToString();
+      Param4 = "";
+    }
+    #endregion
+  }
+}

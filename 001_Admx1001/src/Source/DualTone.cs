@@ -1,0 +1,490 @@
+#region Using Directives
+using System;
+using System.Linq;
+#endregion
+
+namespace Admx1001.Source
+{
+  /// <summary>
+  ///   DualTone generates two tones (primary and secondary) based on user defined output.
+  /// </summary>
+  public class DualTone : Tone
+  {
+    #region Constructors
+    /// <summary>
+    ///   Constructs DualTone with 1V at 1000Hz and 0.25V at 7000Hz.
+    /// </summary>
+    public DualTone()
+    {
+      isEnabled = false;
+      this.MagnitudeUnit = MagnitudeUnit.VRMS;
+      magnitude = 1;
+      frequency = 1000;
+      SecondaryMagnitudeUnit = MagnitudeUnit.VRMS;
+      secondaryMagnitude = 0.25;
+      secondaryFrequency = 7000;
+      Cycles = 0;
+    }
+    #endregion
+
+    #region Member variables
+    MagnitudeUnit magnitudeUnit;
+    double magnitude;
+    MagnitudeUnit secondaryMagnitudeUnit;
+    double secondaryFrequency;
+    double secondaryMagnitude;
+    uint samples = 10000;
+    #endregion
+
+    #region Properties
+    /// <summary>
+    ///   Get/Sets a primary magnitude unit.
+    /// </summary>
+    public MagnitudeUnit MagnitudeUnit
+    {
+      get
+      {
+        return magnitudeUnit;
+      }
+
+      set
+      {
+        magnitudeUnit = value;
+      }
+    }
+
+    /// <summary>
+    ///   Get/Sets a primary frequency of 50Hz to 40000Hz.
+    /// </summary>
+    public double Frequency
+    {
+      get
+      {
+        return frequency;
+      }
+
+      set
+      {
+        if (value >= 50 && value <= 40000)
+        {
+          frequency = value;
+          Log.AddMessage(MessageType.Status, 0, "");
+        }
+        else
+        {
+          frequency = value;
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
+        }
+      }
+    }
+
+    /// <summary>
+    ///   Get/Sets a primary magnitude.
+    /// </summary>
+    public double Magnitude
+    {
+      get
+      {
+        return magnitude;
+      }
+
+      set
+      {
+        double presetMagnitude = Tone.ConvertMag(magnitudeUnit, value);
+        bool limitOk = false;
+
+        if (frequency >= 50 && frequency <= 10500)
+        {
+          if (presetMagnitude >= 0.1 && presetMagnitude <= 3.5)
+          {
+            magnitude = value;
+            limitOk = true;
+            Log.AddMessage(MessageType.Status, 0, "");
+          }
+        }
+        else if (frequency >= 50 && frequency <= 15500)
+        {
+          if (presetMagnitude >= 0.1 && presetMagnitude <= 2.5)
+          {
+            magnitude = value;
+            limitOk = true;
+            Log.AddMessage(MessageType.Status, 0, "");
+          }
+        }
+        else if (frequency >= 50 && frequency <= 20500)
+        {
+          if (presetMagnitude >= 0.1 && presetMagnitude <= 2)
+          {
+            magnitude = value;
+            limitOk = true;
+            Log.AddMessage(MessageType.Status, 0, "");
+          }
+        }
+        else if (frequency >= 50 && frequency <= 40000)
+        {
+          if (presetMagnitude >= 0.1 && presetMagnitude <= 1)
+          {
+            magnitude = value;
+            limitOk = true;
+            Log.AddMessage(MessageType.Status, 0, "");
+          }
+        }
+        else
+        {
+          magnitude = value;
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
+        }
+
+        if (limitOk == false)
+        {
+          magnitude = value;
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
+        }
+      }
+    }
+
+    /// <summary>
+    ///   Get/Sets a secondary magnitude unit.
+    /// </summary>
+    public MagnitudeUnit SecondaryMagnitudeUnit
+    {
+      get
+      {
+        return secondaryMagnitudeUnit;
+      }
+
+      set
+      {
+        secondaryMagnitudeUnit = value;
+      }
+    }
+
+    /// <summary>
+    ///   Get/Sets a secondary frequency of 50Hz to 40000Hz.
+    /// </summary>
+    public double SecondaryFrequency
+    {
+      get
+      {
+        return secondaryFrequency;
+      }
+
+      set
+      {
+        if (value >= 50 && value <= 40000)
+        {
+          secondaryFrequency = value;
+          Log.AddMessage(MessageType.Status, 0, "");
+        }
+        else
+        {
+          secondaryFrequency = value;
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, secondaryMagnitude));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, secondaryMagnitude));
+        }
+      }
+    }
+
+    /// <summary>
+    ///   Get/Sets a secondary magnitude.
+    /// </summary>
+    public double SecondaryMagnitude
+    {
+      get
+      {
+        return secondaryMagnitude;
+      }
+
+      set
+      {
+        double presetMagnitude = Tone.ConvertMag(secondaryMagnitudeUnit, value);
+        bool limitOk = false;
+
+        if (secondaryFrequency >= 50 && secondaryFrequency <= 10500)
+        {
+          if (presetMagnitude >= 0.1 && presetMagnitude <= 3.5)
+          {
+            secondaryMagnitude = value;
+            limitOk = true;
+            Log.AddMessage(MessageType.Status, 0, "");
+          }
+        }
+        else if (secondaryFrequency >= 50 && secondaryFrequency <= 15500)
+        {
+          if (presetMagnitude >= 0.1 && presetMagnitude <= 2.5)
+          {
+            secondaryMagnitude = value;
+            limitOk = true;
+            Log.AddMessage(MessageType.Status, 0, "");
+          }
+        }
+        else if (secondaryFrequency >= 50 && secondaryFrequency <= 20500)
+        {
+          if (presetMagnitude >= 0.1 && presetMagnitude <= 2)
+          {
+            secondaryMagnitude = value;
+            limitOk = true;
+            Log.AddMessage(MessageType.Status, 0, "");
+          }
+        }
+        else if (secondaryFrequency >= 50 && secondaryFrequency <= 40000)
+        {
+          if (presetMagnitude >= 0.1 && presetMagnitude <= 1)
+          {
+            secondaryMagnitude = value;
+            limitOk = true;
+            Log.AddMessage(MessageType.Status, 0, "");
+          }
+        }
+        else
+        {
+          secondaryMagnitude = value;
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, secondaryMagnitude));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, secondaryMagnitude));
+        }
+
+        if (limitOk == false)
+        {
+          secondaryMagnitude = value;
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, secondaryMagnitude));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, secondaryMagnitude));
+        }
+      }
+    }
+
+    /// <summary>
+    ///   Get/Sets cycles from 0 to 999999 where 0 is for constant waveform.
+    /// </summary>
+    public uint Cycles
+    {
+      get
+      {
+        return cycles;
+      }
+
+      set
+      {
+        if (value < 1000000)
+        {
+          cycles = value;
+          Log.AddMessage(MessageType.Status, 0, "");
+        }
+        else
+        {
+          Log.AddMessage(MessageType.Error, 0, string.Format("Cycles = {0} is out of range", value));
+          throw new ArgumentException(string.Format("Cycles = {0} is out of range", value));
+        }
+      }
+    }
+
+    /// <summary>
+    ///   Get enabled status.
+    /// </summary>
+    public bool IsEnabled
+    {
+      get
+      {
+        return isEnabled;
+      }
+    }
+    #endregion
+
+    #region Private methods
+    /// <summary>
+    ///   <para> Primary Requested Amplitude Low(uV) to SPI address 0x40 </para>
+    /// </summary>
+    uint ReqAmp
+    {
+      get
+      {
+        double convertedMagnitude = Tone.ConvertMag(magnitudeUnit, magnitude);
+        return (uint)(1e6 * convertedMagnitude);
+      }
+    }
+
+    /// <summary>
+    ///   <para> Primary Requested Frequency Low (uHz) to SPI address 0x44 </para>
+    /// </summary>
+    uint ReqFreqLow
+    {
+      get
+      {
+        return (uint)(((ulong)(1e6 * frequency)) & 0xFFFFFFFF);
+      }
+    }
+
+    /// <summary>
+    ///   <para> Primary Requested Frequency High (uHz) to SPI address 0x48 </para>
+    /// </summary>
+    uint ReqFreqHigh
+    {
+      get
+      {
+        return (uint)((((ulong)(1e6 * frequency)) & 0xFFFFFFFF00000000) >> 32);
+      }
+    }
+
+    /// <summary>
+    ///   <para> Secondary Requested Amplitude Low (uV) to SPI address 0x80 </para>
+    /// </summary>
+    uint ReqSecondaryAmp
+    {
+      get
+      {
+        double convertedMagnitude = Tone.ConvertMag(secondaryMagnitudeUnit, secondaryMagnitude);
+        return (uint)(1e6 * convertedMagnitude);
+      }
+    }
+
+    /// <summary>
+    ///   <para> Secondary Requested Frequency Low (uHz) to SPI address 0x84</para>
+    /// </summary>
+    uint ReqSecondaryFreqLow
+    {
+      get
+      {
+        return (uint)(((ulong)(1e6 * secondaryFrequency)) & 0xFFFFFFFF);
+      }
+    }
+
+    /// <summary>
+    ///   <para> Secondary Requested Frequency High (uHz) to SPI address 0x88 </para>
+    /// </summary>
+    uint ReqSecondaryFreqHigh
+    {
+      get
+      {
+        return (uint)((((ulong)(1e6 * secondaryFrequency)) & 0xFFFFFFFF00000000) >> 32);
+      }
+    }
+
+    private void WriteParams()
+    {
+      Admx1001Spi.SpiWrite(0x40, ReqAmp);
+      Admx1001Spi.SpiWrite(0x80, ReqSecondaryAmp);
+      Admx1001Spi.SpiWrite(0x44, ReqFreqLow);
+      Admx1001Spi.SpiWrite(0x48, ReqFreqHigh);
+      Admx1001Spi.SpiWrite(0x84, ReqSecondaryFreqLow);
+      Admx1001Spi.SpiWrite(0x88, ReqSecondaryFreqHigh);
+      if (cycles == 0)
+      {
+        Admx1001Spi.SpiWrite(0x4C, 0xFFFFFFFF);
+      }
+      else
+      {
+        Admx1001Spi.SpiWrite(0x4C, cycles);
+      }
+      Admx1001Spi.SpiWrite(0x50, samples);
+      Admx1001Spi.SpiWrite(0x54, 0x40420F00);
+      Admx1001Spi.SpiWrite(0x58, 0x0);
+      Admx1001Spi.SpiWrite(0x5C, 0x05);
+    }
+    #endregion 
+
+    #region Public methods
+    /// <summary>
+    ///   Enables Dual Tone waveform.
+    /// </summary>
+    public override bool Enable()
+    {
+      isEnabled = true;
+      Waveform.InitGeneration();
+
+      if (!isValidated)
+      {       
+        Validate();
+      }
+
+      Admx1001Spi.SpiWrite(0x00, 0x05);
+
+      // Wait until idle
+      if (!Admx1001Spi.SpiWaitHigh(0x04, 0x04, 10))
+      {
+        return false;
+      }
+      
+      GenerateWaveform();
+      Log.AddMessage(MessageType.Status, 1, "DualTone generation successful");
+
+      return true;
+    }
+
+    /// <summary>
+    ///   Validates DualTone.
+    /// </summary>
+    public override void Validate()
+    {
+      WriteParams();
+      Tone.ValidateWaveform();
+    }
+
+    /// <summary>
+    ///   Loads DualTone from board.
+    /// </summary>
+    public override void Load()
+    {
+      isValidated = true;
+
+      uint freqLow;
+      Admx1001Spi.SpiRead(0x44, out freqLow);
+      uint freqHigh;
+      Admx1001Spi.SpiRead(0x48, out freqHigh);
+      frequency = ((ulong)freqHigh << 32) / (1e6);
+      frequency += freqLow / 1e6;
+
+      uint secondaryFrequencyLow;
+      Admx1001Spi.SpiRead(0x84, out secondaryFrequencyLow);
+      uint secondaryFrequencyHigh;
+      Admx1001Spi.SpiRead(0x88, out secondaryFrequencyHigh);
+      secondaryFrequency = ((ulong)secondaryFrequencyHigh << 32) / (1e6);
+      secondaryFrequency += secondaryFrequencyLow / 1e6;
+
+      magnitudeUnit = MagnitudeUnit.VRMS;
+      uint amp;
+      Admx1001Spi.SpiRead(0x40, out amp);
+      magnitude = amp / 1e6;
+
+      secondaryMagnitudeUnit = MagnitudeUnit.VRMS;
+      uint secondaryAmp;
+      Admx1001Spi.SpiRead(0x80, out secondaryAmp);
+      secondaryMagnitude = secondaryAmp / 1e6;
+
+      uint cycle;
+      Admx1001Spi.SpiRead(0x4C, out cycle);
+      if (cycle == 0xFFFFFFFF)
+      {
+        cycles = 0;
+      }
+      else
+      {
+        cycles = cycle;
+      }
+
+      Admx1001Spi.SpiRead(0x50, out samples);
+    }
+
+    /// <summary>
+    ///   Disables Dual Tone waveform.
+    /// </summary>
+    public override void Disable()
+    {
+      isEnabled = false;
+      base.Disable();
+    }
+
+    public override void GetProfileParams(out string Param1, out string Param2, out string Param3, out string Param4)
+    {
+      double magnitude = Tone.ConvertMag(this.MagnitudeUnit, Magnitude);
+      Param1 = Math.Round(magnitude, 6).ToString();
+      Param2 = Frequency.ToString();
+
+      magnitude = Tone.ConvertMag(SecondaryMagnitudeUnit, SecondaryMagnitude);
+      Param3 = Math.Round(magnitude, 6).ToString();
+      Param4 = SecondaryFrequency.ToString();
+    }
+    #endregion
+  }
+}

@@ -1,0 +1,16 @@
+namespace Admx1001
+{
+    public enum WaveformType
+    {
+        LowDistortion,
+        SingleTone,
+        DC,
+        DualTone,
+        Ramp,
+        Pulse,
+        Triangle,
+        ArbitaryWaveform,
+        Profile,
+        None
+    }
+}

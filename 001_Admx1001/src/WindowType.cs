@@ -1,0 +1,9 @@
+namespace Admx1001
+{
+    public enum WindowType
+    {
+        Rectangular,
+        Hanning,
+        FlatTop
+    };
+}

@@ -1,0 +1,11 @@
+namespace Measurement
+{
+    public enum MagUnit
+    {
+        VRMS,
+        Vpp,
+        Vp,
+        dBV,
+        dBFS
+    }
+}

@@ -1,0 +1,10 @@
+namespace Measurement
+{
+    public enum WindowType
+    {
+        Blackman,
+        Hanning,
+        FlatTop,
+        Rectangular
+    }
+}
