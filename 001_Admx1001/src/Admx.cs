@@ -24,7 +24,7 @@ namespace Admx1001
 			Triangle = new Source.Triangle();
 			Ramp = new Source.Ramp();
 			ProfileTable = new Source.ProfileTable();
-			for (uint i = 0; i < ProfileTable.ProfileNumber - 2; i++)
+			for (uint i = 0; i < (uint)ProfileTable.ProfileNumber - 2; i++)
 			{
 				ProfileTable.Table[i] = new Source.Profile(i);
 			}
@@ -53,7 +53,7 @@ namespace Admx1001
 		public uint ProfileID { 
             get { return profileID; }
 		    set { 
-				if(value < (ProfileTable.ProfileNumber - 2))
+				if(value < ((uint)ProfileTable.ProfileNumber - 2))
 				{
 					profileID = value;
 					Profile = ProfileTable.Table[profileID];
@@ -74,7 +74,7 @@ namespace Admx1001
 		{
 			bool success = false;
 
-			for (uint i = 0; i < ProfileTable.ProfileNumber - 2; i++)
+			for (uint i = 0; i < (uint)ProfileTable.ProfileNumber - 2; i++)
 			{ 
 				if(ProfileTable.Table[i].ProfileType == WaveformType.None)
 				{
@@ -89,7 +89,7 @@ namespace Admx1001
 				if(tableFull)
 				{
 					profileToOverWrite++;
-					if (profileToOverWrite >= (ProfileTable.ProfileNumber - 2))
+					if (profileToOverWrite >= ((uint)ProfileTable.ProfileNumber - 2))
 					{
 						profileToOverWrite = 0;
 						profileID = 0;
@@ -252,7 +252,7 @@ namespace Admx1001
 					}
 			}
 			ResetProfileID();
-			Log.AddMessage(MessageType.Success, 2, "Saved profile for " + this.waveformType.ToString() +' ' + "waveform");
+			Log.AddMessage(MessageType.Status, 2, "Saved profile for " + this.waveformType.ToString() +' ' + "waveform");
 			return;
 		}
 		
@@ -261,7 +261,7 @@ namespace Admx1001
             //Load the profile in the last bank
             //This helps for updating profiles which
             // could affect the Acquisitions persistency
-			uint lastProfileID = ProfileTable.ProfileNumber - 2;
+			uint lastProfileID = (uint)ProfileTable.ProfileNumber - 2;
 			Admx1001Spi.SpiWrite(0x68, lastProfileID);
 			Sdp.WaitMs(100);
 			Admx1001Spi.SpiRead(0x68, out uint temp);

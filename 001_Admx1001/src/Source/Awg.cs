@@ -31,6 +31,8 @@ namespace Admx1001.Source
     private uint samples;
     private uint cycles;
     private string inputPath;
+    private bool isEnabled;
+    private bool isValidated;
     #endregion
 
     #region Properties

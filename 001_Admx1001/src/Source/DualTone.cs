@@ -34,6 +34,8 @@ namespace Admx1001.Source
     double secondaryFrequency;
     double secondaryMagnitude;
     uint samples = 10000;
+    private bool isEnabled;
+    private bool isValidated;
     #endregion
 
     #region Properties

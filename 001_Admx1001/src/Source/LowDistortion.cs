@@ -47,6 +47,8 @@ namespace Admx1001.Source
     double magnitude;
     readonly SingleTone singleTone;
     readonly uint samples = 10000;
+    private bool isEnabled;
+    private bool isValidated;
     #endregion
 
     #region Properties

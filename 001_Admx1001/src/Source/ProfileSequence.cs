@@ -15,6 +15,7 @@ namespace Admx1001.Source
         private ProfileTable profileTableInstance;
         private List<uint> profilesToRun;
         Profile CurrentProfile;
+        private bool isEnabled;
         public ProfileSequence(Sdp sdp, ProfileTable profileTable)
         {
             sdpInstance = sdp;

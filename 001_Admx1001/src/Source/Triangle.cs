@@ -43,6 +43,8 @@ namespace Admx1001.Source
     private double medianValue;
     private uint duration;
     private uint cycles;
+    private bool isEnabled;
+    private bool isValidated;
     #endregion
 
     #region Properties
