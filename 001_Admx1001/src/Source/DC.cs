@@ -127,7 +127,7 @@ namespace Admx1001.Source
 
       Sdp.WaitMs(100);
 
-      uint value = (uint)(1e6 * magnitude / Math.Sqrt(2));
+      uint value = (uint)(int)(1e6 * magnitude / Math.Sqrt(2));
       Admx1001Spi.SpiWrite(0x40, value);
       Admx1001Spi.SpiWrite(0x80, sampleRateFreqLsw);
 
@@ -205,7 +205,7 @@ namespace Admx1001.Source
       Admx1001Spi.SpiRead(0x40, out value);
 
       // Gets RMS value
-      magnitude = (value * Math.Sqrt(2)) / 1e6;
+      magnitude = ((int)value * Math.Sqrt(2)) / 1e6;
 
       uint cycle;
       Admx1001Spi.SpiRead(0x4C, out cycle);
