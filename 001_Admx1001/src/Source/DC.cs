@@ -219,7 +219,7 @@ namespace Admx1001.Source
       }
       else
       {
-        duration = (cycle * sampleRate * 1000000) / 1000000;
+        duration = (uint)((ulong)cycle * sampleRate * 1000000 / 1000000);
       }
     }
 
