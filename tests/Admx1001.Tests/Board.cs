@@ -53,11 +53,15 @@ namespace Admx1001.Tests
 
         public static bool WaitFor(Func<bool> condition, int seconds)
         {
-            for (int i = 0; i < seconds * 10 && !condition(); i++)
+            for (int i = 0; i < seconds * 10; i++)
             {
+                if (condition())
+                {
+                    return true;
+                }
                 Thread.Sleep(100);
             }
-            return condition();
+            return false;
         }
     }
 }
