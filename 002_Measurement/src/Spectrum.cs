@@ -362,7 +362,7 @@ namespace Measurement
                     harmonic = harmonic + 1;
                 }
 
-                k = k * 2;
+                k = k + posPeak;
             }
 
             // Subtracting harmonics from noise
