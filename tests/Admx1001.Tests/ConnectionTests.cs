@@ -76,8 +76,8 @@ namespace Admx1001.Tests
             Assert.Equal(200, commands.Length);
             Assert.Equal("command 1", Log.GetMessage(MessageType.AcquisitionCommand, 0).Item3);
             Assert.Equal("command 200", commands[199].Item3);
-            Assert.Equal(Tuple.Create(2u, "source"), Tuple.Create(Log.GetMessage(MessageType.SourceCommand, 0).Item1,
-                Log.GetMessage(MessageType.SourceCommand, 0).Item3));
+            var source = Log.GetMessage(MessageType.SourceCommand, 0);
+            Assert.Equal((2u, "source"), (source.Item1, source.Item3));
 
             Log.ClearMessages();
             Assert.Empty(Log.GetMessageArray(MessageType.AcquisitionCommand));
