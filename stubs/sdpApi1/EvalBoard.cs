@@ -56,7 +56,7 @@ namespace sdpApi1.Misc
         {
             if ((control & 1) == 0)
             {
-                status = (status & ~Generating) | Ready;
+                status = (status & ~Generating) | Ready | Done;
                 return;
             }
             registers.TryGetValue(0x68, out uint id);

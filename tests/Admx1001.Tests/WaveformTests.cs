@@ -50,6 +50,7 @@ namespace Admx1001.Tests
             {
                 tone.Disable();
             }
+            Assert.True(Board.WaitFor(() => Board.Messages(MessageType.BoardStatus).Contains("Generate tone signal finished successfully"), 8));
 
             Log.ClearMessages();
             tone.Cycles = 100;
@@ -160,6 +161,7 @@ namespace Admx1001.Tests
             Assert.True(triangle.Enable());
             var expected = Enumerable.Range(0, 32).Select(i => Sample(i < 16 ? 2.0 * i / 16 : 2 - 2.0 * (i - 16) / 16));
             Assert.Equal(expected, Board.Writes(0x250));
+            Assert.Empty(Board.Messages(MessageType.Error));
             triangle.Disable();
         }
 

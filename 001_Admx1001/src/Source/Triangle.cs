@@ -211,7 +211,7 @@ namespace Admx1001.Source
 
       bool enable = ArbitraryWaveform.StartAwg();
 
-      Log.AddMessage(MessageType.Error, 0, "Triangle generation successful");
+      Log.AddMessage(MessageType.Status, 1, "Triangle generation successful");
 
       return enable;
     }
