@@ -280,7 +280,7 @@ namespace Measurement
 
             for (i = 0; i < _data_length_int; i++)
             {
-                spectralWaveformFrequency[i] = i * ((double)samplingRate * 1000.0 / ((double)data.Length - 1));
+                spectralWaveformFrequency[i] = i * ((double)samplingRate * 1000.0 / (double)data.Length);
             }
         }
 
@@ -373,7 +373,10 @@ namespace Measurement
                           
             fundpow2 = Math.Sqrt(fundpow2);
 
-            thd = -20.0 * Math.Log10(fundpow2 / (Math.Sqrt(noise2) / harmonic));
+            if (harmonic != 0)
+                thd = -20.0 * Math.Log10(fundpow2 / (Math.Sqrt(noise2) / harmonic));
+            else
+                thd = Int16.MaxValue;
 
             fundamentalFrequency = (((double)samplingRate) * 1000.0) * posPeak / sampleSize;
 
