@@ -20,7 +20,7 @@ namespace Admx1001
         {
             StatusReader = new System.Threading.Thread(new ThreadStart(ReadBoardStatus));
             StatusReader.IsBackground = true;
-            StatusReadLock = new System.Threading.Mutex();
+            StatusReadLock = StatusReadLock ?? new System.Threading.Mutex();
             BoardReadEnabled = false;
             BoardReadDisabled = true;
             StatusReader.Start();

@@ -3,7 +3,8 @@
  * priority, a local timestamp string and the text. AddMessage is the only writer. Under a shared
  * mutex it appends to the queue chosen by the type, drops the oldest entry once a queue passes
  * 200, and also forwards Status and Error texts to StatusMessage, whose static event passes them
- * to any subscriber. Readers fetch one entry by index or a copied array for a category.
+ * to any subscriber. Readers fetch one entry by index or a copied array for a category, and
+ * ClearMessages empties every queue, both under the same mutex.
  */
 using System;
 using System.Collections.Generic;
@@ -61,7 +62,7 @@ namespace Admx1001
     };
 
         /// <summary>
-        /// Serializes AddMessage calls from different threads; a Mutex is reentrant for the thread
+        /// Serializes AddMessage, ClearMessages and the readers across threads; a Mutex is reentrant for the thread
         /// that owns it, so a status handler that logs again on the same thread does not block
         /// itself.
         /// </summary>
@@ -95,23 +96,41 @@ namespace Admx1001
 
         public static void ClearMessages()
         {
+            MessageQueueLock.WaitOne();
             ErrorMessage.Clear();
             BoardStatusMessage.Clear();
             AcquisitionCommandMessage.Clear();
             SourceCommandMessage.Clear();
             FunctionMessage.Clear();
+            MessageQueueLock.ReleaseMutex();
         }
         public static Tuple<uint, String, String> GetMessage(MessageType queueType, int idx)
         {
             // Index 0 is the oldest entry still kept, and an index at or past the queue's count
             // throws ArgumentOutOfRangeException.
-            return MessageQueueMap[queueType][idx];
+            MessageQueueLock.WaitOne();
+            try
+            {
+                return MessageQueueMap[queueType][idx];
+            }
+            finally
+            {
+                MessageQueueLock.ReleaseMutex();
+            }
         }
         public static Tuple<uint, String, String>[] GetMessageArray(MessageType queueType)
         {
             // ToArray returns a copy, so later AddMessage calls do not change the array the caller
             // holds.
-            return MessageQueueMap[queueType].ToArray();
+            MessageQueueLock.WaitOne();
+            try
+            {
+                return MessageQueueMap[queueType].ToArray();
+            }
+            finally
+            {
+                MessageQueueLock.ReleaseMutex();
+            }
         }
     }
 

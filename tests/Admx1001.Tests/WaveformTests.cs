@@ -89,6 +89,18 @@ namespace Admx1001.Tests
             Assert.Equal(new[] { "1" }, Board.Writes(0x88));
             Assert.Equal(new[] { "5" }, Board.Writes(0x5C));
             Assert.Contains("DualTone generation successful", Board.Messages(MessageType.Status));
+
+            // Loaded from the board, then changed: the new frequency is written; refused values are not kept.
+            var loaded = new Source.DualTone();
+            loaded.Load();
+            loaded.Frequency = 2000;
+            Assert.Throws<ArgumentException>(() => loaded.Frequency = 45000);
+            Assert.Throws<ArgumentException>(() => loaded.Magnitude = 5);
+            Assert.Throws<ArgumentException>(() => loaded.SecondaryFrequency = 10);
+            Assert.Throws<ArgumentException>(() => loaded.SecondaryMagnitude = 5);
+            Assert.Equal((2000.0, 1.0, 7000.0, 0.25), (loaded.Frequency, loaded.Magnitude, loaded.SecondaryFrequency, loaded.SecondaryMagnitude));
+            Assert.True(loaded.Enable());
+            Assert.Equal("77359400", Board.Writes(0x44).Last());
         }
 
         [Fact]
@@ -149,6 +161,9 @@ namespace Admx1001.Tests
             Assert.True(ramp.Enable());
             Assert.Equal(Enumerable.Range(0, 32).Select(i => Sample(-3 + 6.0 * i / 31)), Board.Writes(0x250));
             ramp.Disable();
+
+            var rising = new Source.Ramp(2, 4, 100, 1);
+            Assert.Equal((2.0, 4.0), (rising.InitialValue, rising.FinalValue));
         }
 
         [Fact]
@@ -163,6 +178,11 @@ namespace Admx1001.Tests
             Assert.Equal(expected, Board.Writes(0x250));
             Assert.Empty(Board.Messages(MessageType.Error));
             triangle.Disable();
+
+            var above = new Source.Triangle(1, 3, 40, 2);
+            Assert.Throws<ArgumentException>(() => above.InitialValue = -6);
+            Assert.Throws<ArgumentException>(() => above.MedianValue = 6);
+            Assert.Equal((1.0, 3.0), (above.InitialValue, above.MedianValue));
         }
 
         [Fact]

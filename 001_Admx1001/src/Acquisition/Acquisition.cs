@@ -150,9 +150,9 @@ namespace Admx1001.Acquisition
             /*
              * Synchronization
              * */
-            acquisitionModeLock = new Mutex();
-            bufferStateLock     = new Mutex();
-            propertiesLock      = new Mutex();
+            acquisitionModeLock = acquisitionModeLock ?? new Mutex();
+            bufferStateLock     = bufferStateLock ?? new Mutex();
+            propertiesLock      = propertiesLock ?? new Mutex();
 
             /*
              * Acquisition thread
@@ -403,7 +403,7 @@ namespace Admx1001.Acquisition
             localCaptureSize = captureSize;
             propertiesLock.ReleaseMutex();
 
-            samplesBuffer = new double[Samples];
+            samplesBuffer = new double[localSamples];
             double[] localBuffer = new double[localCaptureSize];
 
             //Blocking FPGA for use.
@@ -420,11 +420,13 @@ namespace Admx1001.Acquisition
             if (!AcquisitionFpga.WaitHigh(FpgaRegisterAddress.AcquisitionCaptureStatus, 1 << 2, 100))
             {
                 Log.AddMessage(MessageType.Error, 1, "Acquisition Capture did not start");
+                Admx1001Spi.RegisterRWLock.ReleaseMutex();
                 throw new ArgumentException("ERROR: capture did not start");
             }
             if (!AcquisitionFpga.WaitLow(FpgaRegisterAddress.AcquisitionCaptureStatus, 1 << 2, 10000))
             {
                 Log.AddMessage(MessageType.Error, 1, "Acquisition Capture did not finish");
+                Admx1001Spi.RegisterRWLock.ReleaseMutex();
                 throw new ArgumentException("ERROR: capture did not finish");
             }
 
@@ -629,11 +631,13 @@ namespace Admx1001.Acquisition
             if (!AcquisitionFpga.WaitHigh(FpgaRegisterAddress.AcquisitionCaptureStatus, 1 << 0, 10))
             {
                 Log.AddMessage(MessageType.Error, 1, "PLL is not locked in SDP-H1 FPGA");
+                Admx1001Spi.RegisterRWLock.ReleaseMutex();
                 throw new ArgumentException("ERROR: PLL is not locked in SDP-H1 FPGA");
             }
             if (!AcquisitionFpga.WaitHigh(FpgaRegisterAddress.AcquisitionCaptureStatus, 1 << 1, 10))
             {
                 Log.AddMessage(MessageType.Error, 1, "SDRAM failed calibration in SDP-H1 FPGA");
+                Admx1001Spi.RegisterRWLock.ReleaseMutex();
                 throw new ArgumentException("ERROR: SDRAM failed calibration in SDP-H1 FPGA");
             }
 

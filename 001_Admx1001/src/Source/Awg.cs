@@ -51,6 +51,7 @@ namespace Admx1001.Source
         if (value < 1000000)
         {
           cycles = value;
+          isValidated = false;
           Log.AddMessage(MessageType.Status, 0, "");
         }
         else
@@ -76,6 +77,7 @@ namespace Admx1001.Source
         if (File.Exists(value))
         {
           inputPath = value;
+          isValidated = false;
           Log.AddMessage(MessageType.Status, 0, "");
         }
         else
@@ -145,7 +147,7 @@ namespace Admx1001.Source
 
       for (int idx = 0; idx < samples; idx++)
       {
-        if (awgData[idx] > 5)
+        if (awgData[idx] > 5 || awgData[idx] < -5)
         {
           throw new ArgumentException(string.Format("Input sample {0} is larger than voltage range", idx + 1));
         }
@@ -204,6 +206,7 @@ namespace Admx1001.Source
 
       uint regValue;
       Admx1001Spi.SpiRead(0x248, out regValue);
+      samples = regValue;
       Admx1001Spi.SpiRead(0x24C, out cycles);
 
       if (cycles == 0xFFFFFFFF)

@@ -58,6 +58,7 @@ namespace Admx1001.Source
         if (value <= 5 && value >= -5)
         {
           magnitude = value;
+          isValidated = false;
           Log.AddMessage(MessageType.Status, 0, "");
         }
         else
@@ -93,13 +94,14 @@ namespace Admx1001.Source
         {
           duration = value;
           cycles = 10;
-          Log.AddMessage(MessageType.Error, 0, "");
+          Log.AddMessage(MessageType.Status, 0, "");
         }
         else
         {
           Log.AddMessage(MessageType.Error, 0, string.Format("Duration = {0} is out of range", value));
           throw new ArgumentException(string.Format("Duration = {0} is out of range", value));
         }
+        isValidated = false;
       }
     }
 

@@ -52,6 +52,7 @@ namespace Admx1001.Source
       set
       {
         magnitudeUnit = value;
+        isValidated = false;
       }
     }
 
@@ -70,13 +71,13 @@ namespace Admx1001.Source
         if (value >= 50 && value <= 40000)
         {
           frequency = value;
+          isValidated = false;
           Log.AddMessage(MessageType.Status, 0, "");
         }
         else
         {
-          frequency = value;
-          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
-          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", value, magnitude));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", value, magnitude));
         }
       }
     }
@@ -134,17 +135,16 @@ namespace Admx1001.Source
         }
         else
         {
-          magnitude = value;
-          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
-          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
         }
 
         if (limitOk == false)
         {
-          magnitude = value;
-          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
-          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
         }
+        isValidated = false;
       }
     }
 
@@ -161,6 +161,7 @@ namespace Admx1001.Source
       set
       {
         secondaryMagnitudeUnit = value;
+        isValidated = false;
       }
     }
 
@@ -179,13 +180,13 @@ namespace Admx1001.Source
         if (value >= 50 && value <= 40000)
         {
           secondaryFrequency = value;
+          isValidated = false;
           Log.AddMessage(MessageType.Status, 0, "");
         }
         else
         {
-          secondaryFrequency = value;
-          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, secondaryMagnitude));
-          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, secondaryMagnitude));
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", value, secondaryMagnitude));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", value, secondaryMagnitude));
         }
       }
     }
@@ -243,17 +244,16 @@ namespace Admx1001.Source
         }
         else
         {
-          secondaryMagnitude = value;
-          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, secondaryMagnitude));
-          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, secondaryMagnitude));
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, value));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, value));
         }
 
         if (limitOk == false)
         {
-          secondaryMagnitude = value;
-          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, secondaryMagnitude));
-          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, secondaryMagnitude));
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, value));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", secondaryFrequency, value));
         }
+        isValidated = false;
       }
     }
 
@@ -272,6 +272,7 @@ namespace Admx1001.Source
         if (value < 1000000)
         {
           cycles = value;
+          isValidated = false;
           Log.AddMessage(MessageType.Status, 0, "");
         }
         else

@@ -89,9 +89,8 @@ namespace Admx1001.Source
         }
         else
         {
-          frequency = value;
-          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
-          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", value, magnitude));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", value, magnitude));
         }
       }
     }
@@ -118,9 +117,8 @@ namespace Admx1001.Source
         }
         else
         {
-          magnitude = value;
-          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
-          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, magnitude));
+          Log.AddMessage(MessageType.Error, 0, string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
+          throw new ArgumentException(string.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
         }
       }
     }

@@ -71,6 +71,7 @@ namespace Admx1001.Source
                 if ((value <= 5) && (value >= -5))
                 {
                     firstLevel = value;
+                    IsLoaded = false;
                     Log.AddMessage(MessageType.Status, 0, "");
                 }
                 else
@@ -91,6 +92,7 @@ namespace Admx1001.Source
                 if ((value <= 5) && (value >= -5))
                 {
                     secondLevel = value;
+                    IsLoaded = false;
                     Log.AddMessage(MessageType.Status, 0, "");
                 }
                 else
@@ -110,11 +112,11 @@ namespace Admx1001.Source
                 if ((value <= totalDuration) && (value >= 32))
                 {
                     pulseDuration = value;
+                    IsLoaded = false;
                     Log.AddMessage(MessageType.Status, 0, "");
                 }
                 else
                 {
-                    pulseDuration = value;
                     Log.AddMessage(MessageType.Error, 0, String.Format("PulseDuration = {0} is out of range", value));
                     throw new ArgumentException(String.Format("PulseDuration = {0} is out of range", value));
                 }
@@ -131,11 +133,11 @@ namespace Admx1001.Source
                 if ((value <= 1048576) && (value >= pulseDuration))
                 {
                     totalDuration = value;
+                    IsLoaded = false;
                     Log.AddMessage(MessageType.Status, 0, "");
                 }
                 else
                 {
-                    totalDuration = value;
                     Log.AddMessage(MessageType.Error, 0, String.Format("TotalDuration = {0} is out of range", value));
                     throw new ArgumentException(String.Format("TotalDuration = {0} is out of range", value));
                 }
@@ -152,6 +154,7 @@ namespace Admx1001.Source
                 if ((value < 1000000))
                 {
                     cycles = value;
+                    IsLoaded = false;
                     Log.AddMessage(MessageType.Status, 0, "");
                 }
                 else
@@ -224,6 +227,7 @@ namespace Admx1001.Source
             IsLoaded = true;
             uint temp;
             Admx1001Spi.SpiRead(0x248, out temp);
+            totalDuration = temp;
             Admx1001Spi.SpiRead(0x24C, out cycles);
             if (cycles == UInt32.MaxValue)
                 cycles = 0;

@@ -47,6 +47,7 @@ namespace Admx1001.Source
         {
             IsChanged = false;
             IsLoaded = false;
+            this.finalValue = finalValue;
             InitialValue = initialValue;
             FinalValue = finalValue;
             Duration = duration;
@@ -64,11 +65,11 @@ namespace Admx1001.Source
                 if ((value <= finalValue) && (value >= -5))
                 {
                     initialValue = value;
+                    IsLoaded = false;
                     Log.AddMessage(MessageType.Status, 0, "");
                 }
                 else
                 {
-                    initialValue = value;
                     Log.AddMessage(MessageType.Error, 0, String.Format("InitialValue = {0} is out of range", value));
                     throw new ArgumentException(String.Format("InitialValue = {0} is out of range", value));
                 }
@@ -85,11 +86,11 @@ namespace Admx1001.Source
                 if ((value <= 5) && (value >= initialValue))
                 {
                    finalValue = value;
+                    IsLoaded = false;
                     Log.AddMessage(MessageType.Status, 0, "");
                 }
                 else
                 {
-                    finalValue = value;
                     Log.AddMessage(MessageType.Error, 0, String.Format("FinalValue = {0} is out of range", value));
                     throw new ArgumentException(String.Format("FinalValue = {0} is out of range", value));
                 }
@@ -106,6 +107,7 @@ namespace Admx1001.Source
                 if ((value <= 1048576) && (value >= 32))
                 {
                     duration = value;
+                    IsLoaded = false;
                     Log.AddMessage(MessageType.Status, 0, "");
                 }
                 else
@@ -123,6 +125,7 @@ namespace Admx1001.Source
                 if ((value < 1000000))
                 {
                     cycles = value;
+                    IsLoaded = false;
                     Log.AddMessage(MessageType.Status, 0, "");
                 }
                 else
@@ -184,6 +187,7 @@ namespace Admx1001.Source
             IsLoaded = true;
             uint temp;
             Admx1001Spi.SpiRead(0x248, out temp);
+            duration = temp;
             Admx1001Spi.SpiRead(0x24C, out cycles);
             if (cycles == UInt32.MaxValue)
                 cycles = 0;

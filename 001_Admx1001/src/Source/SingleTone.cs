@@ -55,7 +55,7 @@ namespace Admx1001.Source
         public MagnitudeUnit MagnitudeUnit
         {
             get { return magnitudeUnit; }
-            set { magnitudeUnit = value;}
+            set { magnitudeUnit = value; IsLoaded = false; }
         }
         /// <summary>
         /// Controls the frequency of the 'SingleTone' object.
@@ -70,11 +70,11 @@ namespace Admx1001.Source
                 if ((value >= 50) && (value <= 40000))
                 {
                     frequency = value;
+                    IsLoaded = false;
                     Log.AddMessage(MessageType.Status, 0, "");
                 }
                 else
                 {
-                    frequency = value;
                     Log.AddMessage(MessageType.Error, 0, String.Format("Frequency = {0} and Magnitude = {1} is out of range", value, magnitude));
                     throw new ArgumentException(String.Format("Frequency = {0} and Magnitude = {1} is out of range", value, magnitude));
                 }
@@ -129,17 +129,15 @@ namespace Admx1001.Source
                 }
                 else
                 {
-                    magnitude = value;
                     Log.AddMessage(MessageType.Error, 0, String.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
                     throw new ArgumentException(String.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
                 }
                 if (!DidIt)
                 {
-                    magnitude = value;
                     Log.AddMessage(MessageType.Error, 0, String.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
                     throw new ArgumentException(String.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
                 }
-
+                IsLoaded = false;
             }
         }
         /// <summary>
@@ -165,6 +163,7 @@ namespace Admx1001.Source
                     Log.AddMessage(MessageType.Error, 0, String.Format("Cycles = {0} is out of range", value));
                     throw new ArgumentException(String.Format("Cycles = {0} is out of range", value));
                 }
+                IsLoaded = false;
             }
         }
         /// <summary>

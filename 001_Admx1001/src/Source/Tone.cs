@@ -59,7 +59,7 @@ namespace Admx1001.Source
 
         if (frequency != 0)
         {
-          Sdp.WaitMs((int)(1000 * cycles / frequency));
+          Sdp.WaitMs((int)(1000.0 * cycles / frequency));
         }
 
         // Check for low generation state with multiple attempts

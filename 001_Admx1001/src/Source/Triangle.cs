@@ -31,6 +31,7 @@ namespace Admx1001.Source
     {
       isEnabled = false;
       isValidated = false;
+      this.medianValue = medianValue;
       InitialValue = initialValue;
       MedianValue = medianValue;
       Duration = duration;
@@ -63,11 +64,11 @@ namespace Admx1001.Source
         if (value <= medianValue && value >= -5)
         {
           initialValue = value;
+          isValidated = false;
           Log.AddMessage(MessageType.Status, 0, "");
         }
         else
         {
-          initialValue = value;
           Log.AddMessage(MessageType.Error, 0, string.Format("InitialValue = {0} is out of range", value));
           throw new ArgumentException(string.Format("InitialValue = {0} is out of range", value));
         }
@@ -89,11 +90,11 @@ namespace Admx1001.Source
         if (value <= 5 && value >= initialValue)
         {
           medianValue = value;
+          isValidated = false;
           Log.AddMessage(MessageType.Status, 0, "");
         }
         else
         {
-          medianValue = value;
           Log.AddMessage(MessageType.Error, 0, string.Format("MedianValue = {0} is out of range", value));
           throw new ArgumentException(string.Format("MedianValue = {0} is out of range", value));
         }
@@ -115,6 +116,7 @@ namespace Admx1001.Source
         if (value <= 1048576 && value >= 32)
         {
           duration = value;
+          isValidated = false;
           Log.AddMessage(MessageType.Status, 0, "");
         }
         else
@@ -140,6 +142,7 @@ namespace Admx1001.Source
         if (value < 1000000)
         {
           cycles = value;
+          isValidated = false;
           Log.AddMessage(MessageType.Status, 0, "");
         }
         else
@@ -234,6 +237,7 @@ namespace Admx1001.Source
 
       uint regValue;
       Admx1001Spi.SpiRead(0x248, out regValue);
+      duration = regValue;
       Admx1001Spi.SpiRead(0x24C, out cycles);
 
       if (cycles == 0xFFFFFFFF)
