@@ -120,7 +120,7 @@ namespace Admx1001
 		{
 			Source.Profile profile = new Source.Profile(profileID, waveformType);
             ProfileTable.Table[profileID] = profile;
-			Admx1001Spi.SpiWrite(0x68, profileID);
+			Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ProfileID, profileID);
 
 			switch (waveformType)
 			{
@@ -220,22 +220,22 @@ namespace Admx1001
 					Log.AddMessage(MessageType.Error, 1, "None type profile cannot be saved");
 					throw new ArgumentException("None type profile cannot be saved");
 			}
-			Admx1001Spi.SpiWrite(0x68, profileID);
+			Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ProfileID, profileID);
 			Sdp.WaitMs(100);
-			Admx1001Spi.SpiRead(0x68, out uint temp);
+			Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint temp);
 			if(temp != profileID)
 			{
 				Log.AddMessage(MessageType.Error, 1, "Profile ID not written");
 				throw new ArgumentException("Profile ID not written");
 			}
-            Admx1001Spi.SpiWrite(0x00, 0x200);
-			Admx1001Spi.SpiWrite(0x00, 0x201);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0x200);
+			Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0x201);
 			if (!Admx1001Spi.WaitReady())
 			{
 				Log.AddMessage(MessageType.Error, 1, "Board still busy");
 				throw new ArgumentException("Board still busy");
 			}
-			if (!Admx1001Spi.SpiWaitHigh(0x04, 0x08U, 10))
+			if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x08U, 10))
 			{
 				Log.AddMessage(MessageType.Error, 1, "Save failed");
 				throw new ArgumentException("Save failed");
@@ -247,7 +247,7 @@ namespace Admx1001
 				case WaveformType.DualTone:
 				case WaveformType.LowDistortion:
 					{
-						Admx1001Spi.SpiWrite(0x240, 0x00);
+						Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ExtendedControl, 0x00);
 						break;
 					}
 			}
@@ -262,9 +262,9 @@ namespace Admx1001
             //This helps for updating profiles which
             // could affect the Acquisitions persistency
 			uint lastProfileID = (uint)ProfileTable.ProfileNumber - 2;
-			Admx1001Spi.SpiWrite(0x68, lastProfileID);
+			Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ProfileID, lastProfileID);
 			Sdp.WaitMs(100);
-			Admx1001Spi.SpiRead(0x68, out uint temp);
+			Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint temp);
 			if (temp != lastProfileID)
 			{
 				Log.AddMessage(MessageType.Error, 1, "Last Profile ID not written");

@@ -62,7 +62,7 @@ namespace Admx1001
                 {
                     try
                     {
-                        if(!Admx1001Spi.SpiRead(0x04, out record))
+                        if(!Admx1001Spi.SpiRead((uint)FmcRegisterAddress.Status, out record))
                         {
                             if (status != BoardStatusType.RegisterReadFail)
                             {
@@ -71,7 +71,7 @@ namespace Admx1001
                             }
                             continue;
                         }
-                        Admx1001Spi.SpiRead(0x00, out genControlReg);
+                        Admx1001Spi.SpiRead((uint)FmcRegisterAddress.Control, out genControlReg);
                         previousTask = taskType;
                         taskType = (TaskType)((genControlReg & 0xFF00) >> 8);
                     }
@@ -95,7 +95,7 @@ namespace Admx1001
                             }
                             else if (taskType == TaskType.GenerateSignal)
                             {
-                                Admx1001Spi.SpiRead(0x5C, out uint tonegenrecord);
+                                Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalType, out uint tonegenrecord);
                                 switch (tonegenrecord)
                                 {
                                     case 0x00:
@@ -135,7 +135,7 @@ namespace Admx1001
                             }
                             else if (taskType == TaskType.GenerateSignal)
                             {
-                                Admx1001Spi.SpiRead(0x5C, out uint tonegenrecord);
+                                Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalType, out uint tonegenrecord);
                                 switch (tonegenrecord)
                                 {
                                     case 0x00:

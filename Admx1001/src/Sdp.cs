@@ -125,26 +125,26 @@ namespace Admx1001
             // The low byte of register 400 is cast straight to NumberOfProfiles. Ids 0 to count−3
             // are probed, and count−2 is written back at the end; for a low byte of 16, ids 0–13
             // are scanned and 14 is written last.
-            Admx1001Spi.SpiRead(400, out uint profileInfo);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.SetProfileNumber, out uint profileInfo);
             ProfileTable.ProfileNumber = (NumberOfProfiles)(int)(profileInfo & 0xFF);
             uint lastProfileId = (uint)ProfileTable.ProfileNumber - 2;
-            Admx1001Spi.SpiWrite(576, 0x00);     // Disable the AWG
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ExtendedControl, 0x00);     // Disable the AWG
 
             for (uint id = 0; id < (uint)ProfileTable.ProfileNumber - 2; id++)
             {
                 // Each id is written, read back after 100 ms and must match; a mismatch aborts the
                 // whole scan with an exception.
-                Admx1001Spi.SpiWrite(104, id);
+                Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ProfileID, id);
                 WaitMs(100);
-                Admx1001Spi.SpiRead(104, out uint readId);
+                Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint readId);
                 if (readId != id)
                 {
                     Log.AddMessage(MessageType.Error, 1, "FPGA Read/Writes failed");
                     throw new ArgumentException("FPGA Read/Writes failed");
                 }
 
-                Admx1001Spi.SpiWrite(0x00, 0x108);  // Load and latch the Profile
-                Admx1001Spi.SpiWrite(0x00, 0x109);
+                Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0x108);  // Load and latch the Profile
+                Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0x109);
                 if (!Admx1001Spi.WaitReady())
                 {
                     Log.AddMessage(MessageType.Error, 1, "Board still busy");
@@ -154,7 +154,7 @@ namespace Admx1001
                 // After the latch, the board must report ready and then raise bit 0x08 of register
                 // 4. If that bit never rises within the polling limit, the slot gets an empty
                 // Profile of type None and the scan moves on instead of failing.
-                if (!Admx1001Spi.SpiWaitHigh(0x04, 0x08, 10))
+                if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x08, 10))
                 {
                     ProfileTable.Table[id] = new Source.Profile(id);
                     continue;
@@ -165,10 +165,10 @@ namespace Admx1001
                 // bit 0x01 of register 4 into LowDistortion when high or SingleTone otherwise.
                 // Bits 0 and 2 both set give DualTone, and bit 0 alone gives DC. For example, 0x05
                 // gives DualTone and 0x01 gives DC.
-                Admx1001Spi.SpiRead(92, out uint signalType);
+                Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalType, out uint signalType);
                 if ((signalType & 0x01) == 0)
                 {
-                    if (Admx1001Spi.SpiWaitHigh(0x04, 0x01, 10))
+                    if (Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x01, 10))
                     {
                         // ProfileType is set before the sub-profile because Profile's typed
                         // setters ignore any value whose type does not match the current
@@ -204,9 +204,9 @@ namespace Admx1001
 
             // Leaves the id register at count−2, one past the last scanned id, and checks that the
             // write took effect.
-            Admx1001Spi.SpiWrite(104, lastProfileId);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ProfileID, lastProfileId);
             WaitMs(100);
-            Admx1001Spi.SpiRead(104, out uint readLastId);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint readLastId);
             if (readLastId != lastProfileId)
             {
                 Log.AddMessage(MessageType.Error, 1, "Last Profile ID not written");
@@ -301,9 +301,9 @@ namespace Admx1001
         {
             // Register 12 is kept whole as ModuleID, while register 8 packs three byte fields:
             // 0x00030201 gives Verilog 1, firmware 2 and PCB 3, and bits 24–31 are ignored.
-            Admx1001Spi.SpiRead(12, out uint data);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ModuleID, out uint data);
             ModuleID = data;
-            Admx1001Spi.SpiRead(8, out data);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.VersionNumbers, out data);
             VerilogVersion = data & 0xFF;
             FirmwareVersion = (data >> 8) & 0xFF;
             PCBVersion = (data >> 16) & 0xFF;

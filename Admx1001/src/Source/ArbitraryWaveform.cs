@@ -22,15 +22,15 @@ namespace Admx1001.Source
             voltData = voltData * 0x100 + bytes[2];
             voltData = voltData * 0x100 + bytes[1];
             voltData = voltData * 0x100 + bytes[0];
-            Admx1001Spi.SpiWrite(592, voltData);  // Send the amplitude to the arb
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.AWGWrite, voltData);  // Send the amplitude to the arb
         }
         protected static void EnableAwg()
         {
-            Admx1001Spi.SpiWrite(576, 0x01);     // Enable the AWG
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ExtendedControl, 0x01);     // Enable the AWG
             Sdp.WaitMs(100);
             // The AWG counts as enabled only when bit 0x01 of register 576 reads back high within
             // the polling limit.
-            if (!Admx1001Spi.SpiWaitHigh(576, 0x01, 100))
+            if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.ExtendedControl, 0x01, 100))
             {
                 Log.AddMessage(MessageType.Error, 1, "AWG could not be enabled");
                 throw new ArgumentException("AWG could not be enabled");
@@ -40,14 +40,14 @@ namespace Admx1001.Source
         {
             EnableAwg();
             Sdp.WaitMs(1000);
-            Admx1001Spi.SpiWrite(584, samples);    // Number of Samples
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.AWGLength, samples);    // Number of Samples
             if (cycles == 0)  // Continuous: max value
             {
-                Admx1001Spi.SpiWrite(588, 0xFFFFFFFF);
+                Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.AWGRepeat, 0xFFFFFFFF);
             }
             else
             {
-                Admx1001Spi.SpiWrite(588, cycles);   // Number of Cycles
+                Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.AWGRepeat, cycles);   // Number of Cycles
             }
 
             Log.AddMessage(MessageType.Status, 1, "Writing AWG Sample Data");
@@ -57,8 +57,8 @@ namespace Admx1001.Source
         /// </summary>
         protected static bool StartAwg()
         {
-            Admx1001Spi.SpiWrite(0x00, 0xB00);    //load & latch the Profile
-            Admx1001Spi.SpiWrite(0x00, 0xB01);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0xB00);    //load & latch the Profile
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0xB01);
             Sdp.WaitMs(100);
             return true;
         }
@@ -69,34 +69,34 @@ namespace Admx1001.Source
         /// </summary>
         protected static void ValidateSamples()
         {
-            Admx1001Spi.SpiWrite(596, 0x12345678);      // Validate samples
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.AWGCRC, 0x12345678);      // Validate samples
             Sdp.WaitMs(1000);
-            if (!Admx1001Spi.SpiWaitHigh(580, 0x02, 1000))
+            if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.ExtendedStatus, 0x02, 1000))
             {
                 Log.AddMessage(MessageType.Error, 1, "AWG CRC validation failed");
                 throw new ArgumentException("AWG CRC validation failed");
             }
-            if (!Admx1001Spi.SpiWaitHigh(580, 0x04, 10))
+            if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.ExtendedStatus, 0x04, 10))
             {
                 Log.AddMessage(MessageType.Error, 1, "AWG Load failed");
                 throw new ArgumentException("AWG Load failed");
             }
-            if (!Admx1001Spi.SpiWaitLow(580, 0x10, 10))
+            if (!Admx1001Spi.SpiWaitLow((uint)FmcRegisterAddress.ExtendedStatus, 0x10, 10))
             {
                 Log.AddMessage(MessageType.Error, 1, "AWG CRC set failed");
                 throw new ArgumentException("AWG CRC set failed");
             }
-            if (!Admx1001Spi.SpiWaitLow(580, 0x20, 1))
+            if (!Admx1001Spi.SpiWaitLow((uint)FmcRegisterAddress.ExtendedStatus, 0x20, 1))
             {
                 Log.AddMessage(MessageType.Error, 1, "AWG length invalid");
                 throw new ArgumentException("AWG length invalid");
             }
-            if (!Admx1001Spi.SpiWaitLow(580, 0x40, 1))
+            if (!Admx1001Spi.SpiWaitLow((uint)FmcRegisterAddress.ExtendedStatus, 0x40, 1))
             {
                 Log.AddMessage(MessageType.Error, 1, "AWG buffer overrun");
                 throw new ArgumentException("AWG buffer overrun");
             }
-            if (!Admx1001Spi.SpiWaitLow(580, 0x80, 1))
+            if (!Admx1001Spi.SpiWaitLow((uint)FmcRegisterAddress.ExtendedStatus, 0x80, 1))
             {
                 Log.AddMessage(MessageType.Error, 1, "AWG cycles invalid");
                 throw new ArgumentException("AWG cycles invalid");

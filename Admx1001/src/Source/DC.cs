@@ -130,32 +130,32 @@ namespace Admx1001.Source
       Sdp.WaitMs(100);
 
       uint value = (uint)(int)(1e6 * magnitude / Math.Sqrt(2));
-      Admx1001Spi.SpiWrite(0x40, value);
-      Admx1001Spi.SpiWrite(0x80, sampleRateFreqLsw);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedAmplitude, value);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryAmplitude, sampleRateFreqLsw);
 
-      Admx1001Spi.SpiWrite(0x44, sampleRateFreqMsw);
-      Admx1001Spi.SpiWrite(0x48, 0x00);
-      Admx1001Spi.SpiWrite(0x84, reservedMask);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedFrequencyLow, sampleRateFreqMsw);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedFrequencyHigh, 0x00);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyLow, reservedMask);
 
       value = 1;
-      Admx1001Spi.SpiWrite(0x88, value);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyHigh, value);
 
       Sdp.WaitMs(100);
 
       if (duration == 0)
       {
-        Admx1001Spi.SpiWrite(0x4C, 0xFFFFFFFF);
-        Admx1001Spi.SpiWrite(0x50, 10000);
+        Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSignalCycles, 0xFFFFFFFF);
+        Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSamples, 10000);
       }
       else
       {
-        Admx1001Spi.SpiWrite(0x4C, 10);
-        Admx1001Spi.SpiWrite(0x50, sampleRate);
+        Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSignalCycles, 10);
+        Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSamples, sampleRate);
       }
 
-      Admx1001Spi.SpiWrite(0x54, 0x40420F00);
-      Admx1001Spi.SpiWrite(0x58, 0);
-      Admx1001Spi.SpiWrite(0x5C, 0x01);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.TargetSampleRateLow, 0x40420F00);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.TargetSampleRateHigh, 0);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSignalType, 0x01);
     }
     #endregion
 
@@ -173,10 +173,10 @@ namespace Admx1001.Source
         Validate();
       }
       
-      Admx1001Spi.SpiWrite(0x00, 0x05);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0x05);
 
       // Wait until idle
-      if (!Admx1001Spi.SpiWaitHigh(0x04, 0x04, 10))
+      if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x04, 10))
       {
         return false;
       }
@@ -204,16 +204,16 @@ namespace Admx1001.Source
       isValidated = true;
 
       uint value;
-      Admx1001Spi.SpiRead(0x40, out value);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedAmplitude, out value);
 
       // Gets RMS value
       magnitude = ((int)value * Math.Sqrt(2)) / 1e6;
 
       uint cycle;
-      Admx1001Spi.SpiRead(0x4C, out cycle);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalCycles, out cycle);
 
       uint sampleRate;
-      Admx1001Spi.SpiRead(0x50, out sampleRate);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSamples, out sampleRate);
 
       if (cycle == 0xFFFFFFFF)
       {

@@ -366,24 +366,24 @@ namespace Admx1001.Source
 
     private void WriteParams()
     {
-      Admx1001Spi.SpiWrite(0x40, ReqAmp);
-      Admx1001Spi.SpiWrite(0x80, ReqSecondaryAmp);
-      Admx1001Spi.SpiWrite(0x44, ReqFreqLow);
-      Admx1001Spi.SpiWrite(0x48, ReqFreqHigh);
-      Admx1001Spi.SpiWrite(0x84, ReqSecondaryFreqLow);
-      Admx1001Spi.SpiWrite(0x88, ReqSecondaryFreqHigh);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedAmplitude, ReqAmp);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryAmplitude, ReqSecondaryAmp);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedFrequencyLow, ReqFreqLow);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedFrequencyHigh, ReqFreqHigh);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyLow, ReqSecondaryFreqLow);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyHigh, ReqSecondaryFreqHigh);
       if (cycles == 0)
       {
-        Admx1001Spi.SpiWrite(0x4C, 0xFFFFFFFF);
+        Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSignalCycles, 0xFFFFFFFF);
       }
       else
       {
-        Admx1001Spi.SpiWrite(0x4C, cycles);
+        Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSignalCycles, cycles);
       }
-      Admx1001Spi.SpiWrite(0x50, samples);
-      Admx1001Spi.SpiWrite(0x54, 0x40420F00);
-      Admx1001Spi.SpiWrite(0x58, 0x0);
-      Admx1001Spi.SpiWrite(0x5C, 0x05);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSamples, samples);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.TargetSampleRateLow, 0x40420F00);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.TargetSampleRateHigh, 0x0);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSignalType, 0x05);
     }
     #endregion 
 
@@ -401,10 +401,10 @@ namespace Admx1001.Source
         Validate();
       }
 
-      Admx1001Spi.SpiWrite(0x00, 0x05);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0x05);
 
       // Wait until idle
-      if (!Admx1001Spi.SpiWaitHigh(0x04, 0x04, 10))
+      if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x04, 10))
       {
         return false;
       }
@@ -432,31 +432,31 @@ namespace Admx1001.Source
       isValidated = true;
 
       uint freqLow;
-      Admx1001Spi.SpiRead(0x44, out freqLow);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedFrequencyLow, out freqLow);
       uint freqHigh;
-      Admx1001Spi.SpiRead(0x48, out freqHigh);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedFrequencyHigh, out freqHigh);
       frequency = ((ulong)freqHigh << 32) / (1e6);
       frequency += freqLow / 1e6;
 
       uint secondaryFrequencyLow;
-      Admx1001Spi.SpiRead(0x84, out secondaryFrequencyLow);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSecondaryFrequencyLow, out secondaryFrequencyLow);
       uint secondaryFrequencyHigh;
-      Admx1001Spi.SpiRead(0x88, out secondaryFrequencyHigh);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSecondaryFrequencyHigh, out secondaryFrequencyHigh);
       secondaryFrequency = ((ulong)secondaryFrequencyHigh << 32) / (1e6);
       secondaryFrequency += secondaryFrequencyLow / 1e6;
 
       magnitudeUnit = MagnitudeUnit.VRMS;
       uint amp;
-      Admx1001Spi.SpiRead(0x40, out amp);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedAmplitude, out amp);
       magnitude = amp / 1e6;
 
       secondaryMagnitudeUnit = MagnitudeUnit.VRMS;
       uint secondaryAmp;
-      Admx1001Spi.SpiRead(0x80, out secondaryAmp);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSecondaryAmplitude, out secondaryAmp);
       secondaryMagnitude = secondaryAmp / 1e6;
 
       uint cycle;
-      Admx1001Spi.SpiRead(0x4C, out cycle);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalCycles, out cycle);
       if (cycle == 0xFFFFFFFF)
       {
         cycles = 0;
@@ -466,7 +466,7 @@ namespace Admx1001.Source
         cycles = cycle;
       }
 
-      Admx1001Spi.SpiRead(0x50, out samples);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSamples, out samples);
     }
 
     /// <summary>

@@ -171,14 +171,14 @@ namespace Admx1001.Source
 
       Validate();
 
-      Admx1001Spi.SpiWrite(0x00, 0x301);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0x301);
       Log.AddMessage(MessageType.Status, 1, "Calibration started");
 
       // Check if calibration is finished
       for (int idx = 0; idx < 180; idx++)
       {
         Log.AddMessage(MessageType.Status, 1, "Calibration running");
-        calibWaitComplete = Admx1001Spi.SpiWaitHigh(0x04, 0x04, 1);
+        calibWaitComplete = Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x04, 1);
 
         if (calibWaitComplete == true)
         {
@@ -196,7 +196,7 @@ namespace Admx1001.Source
       }
 
       // Check if calibration is bad
-      if (!Admx1001Spi.SpiWaitHigh(0x04, 0x01, 10))
+      if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x01, 10))
       {
         Log.AddMessage(MessageType.Error, 1, "Calibration failed");
         throw new ArgumentException("Calibration failed");
@@ -213,10 +213,10 @@ namespace Admx1001.Source
       isEnabled = true;
       Waveform.InitGeneration();
 
-      Admx1001Spi.SpiWrite(0x00, 0x05);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0x05);
 
       // Wait until idle
-      if (!Admx1001Spi.SpiWaitHigh(0x04, 0x04, 10))
+      if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x04, 10))
       {
         Log.AddMessage(MessageType.Error, 1, "Board is still busy, coherency issue");
         throw new ArgumentException("Board is still busy, coherency issue");
@@ -249,19 +249,19 @@ namespace Admx1001.Source
       isValidated = true;
 
       uint freqLow;
-      Admx1001Spi.SpiRead(0x44, out freqLow);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedFrequencyLow, out freqLow);
       uint freqHigh;
-      Admx1001Spi.SpiRead(0x48, out freqHigh);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedFrequencyHigh, out freqHigh);
       frequency = ((ulong)freqHigh << 32) / (1e6);
       frequency += freqLow / 1e6;
 
       magnitudeUnit = MagnitudeUnit.VRMS;
       uint amp;
-      Admx1001Spi.SpiRead(0x40, out amp);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedAmplitude, out amp);
       magnitude = amp / 1e6;
 
       uint cycle;
-      Admx1001Spi.SpiRead(0x4C, out cycle);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalCycles, out cycle);
 
       if (cycle == 0xFFFFFFFF)
       {

@@ -297,9 +297,9 @@ namespace Admx1001.Source
             {
                 return;
             }
-            Admx1001Spi.SpiWrite(104, ProfileID);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ProfileID, ProfileID);
             Sdp.WaitMs(100);
-            Admx1001Spi.SpiRead(104, out uint id);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint id);
             if (id != ProfileID)
             {
                 Log.AddMessage(MessageType.Error, 1, "Profile ID not written");
@@ -318,8 +318,8 @@ namespace Admx1001.Source
                     break;
             }
 
-            Admx1001Spi.SpiWrite(0x00, 0x108);  // Load and latch the Profile
-            Admx1001Spi.SpiWrite(0x00, 0x109);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0x108);  // Load and latch the Profile
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0x109);
 
             // The board must report ready and then set bit 0x08 of register 4. Unlike the scan in
             // Sdp.PopulateProfileTable, a missing bit here is an error rather than an empty slot.
@@ -328,7 +328,7 @@ namespace Admx1001.Source
                 Log.AddMessage(MessageType.Error, 1, "Board still busy");
                 throw new ArgumentException("Board still busy");
             }
-            if (!Admx1001Spi.SpiWaitHigh(0x04, 0x08, 10))  // Wait for initialization done
+            if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x08, 10))  // Wait for initialization done
             {
                 Log.AddMessage(MessageType.Error, 1, "Load failed");
                 throw new ArgumentException("Load failed");

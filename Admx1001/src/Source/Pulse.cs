@@ -226,9 +226,9 @@ namespace Admx1001.Source
         {
             IsLoaded = true;
             uint temp;
-            Admx1001Spi.SpiRead(0x248, out temp);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGLength, out temp);
             totalDuration = temp;
-            Admx1001Spi.SpiRead(0x24C, out cycles);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGRepeat, out cycles);
             if (cycles == UInt32.MaxValue)
                 cycles = 0;
         }

@@ -186,9 +186,9 @@ namespace Admx1001.Source
         {
             IsLoaded = true;
             uint temp;
-            Admx1001Spi.SpiRead(0x248, out temp);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGLength, out temp);
             duration = temp;
-            Admx1001Spi.SpiRead(0x24C, out cycles);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGRepeat, out cycles);
             if (cycles == UInt32.MaxValue)
                 cycles = 0;
         }

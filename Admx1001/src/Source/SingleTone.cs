@@ -199,21 +199,21 @@ namespace Admx1001.Source
             uint temp1 = 250000;
 
             //Set up SPI of the SingleTone
-            Admx1001Spi.SpiWrite(0x40, ReqAmp) ;
-            Admx1001Spi.SpiWrite(0x80, temp1);
-            Admx1001Spi.SpiWrite(0x44, ReqFreqLow);
-            Admx1001Spi.SpiWrite(0x48, ReqFreqHigh);
-            Admx1001Spi.SpiWrite(0x84, temp);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedAmplitude, ReqAmp) ;
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryAmplitude, temp1);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedFrequencyLow, ReqFreqLow);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedFrequencyHigh, ReqFreqHigh);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyLow, temp);
             temp = 1;
-            Admx1001Spi.SpiWrite(0x88, temp);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyHigh, temp);
             if (cycles == 0)
-                Admx1001Spi.SpiWrite(0x4C, UInt32.MaxValue);
+                Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSignalCycles, UInt32.MaxValue);
             else
-                Admx1001Spi.SpiWrite(0x4C, cycles);
-            Admx1001Spi.SpiWrite(0x50, samples);
-            Admx1001Spi.SpiWrite(0x54, 0x40420F00);
-            Admx1001Spi.SpiWrite(0x58, 0);
-            Admx1001Spi.SpiWrite(0x5C, 0);
+                Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSignalCycles, cycles);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSamples, samples);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.TargetSampleRateLow, 0x40420F00);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.TargetSampleRateHigh, 0);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSignalType, 0);
         }
         /// <summary>
         /// Enables the 'SingleTone' object. Essentially, triggers the synthesis of the sinusoidal signal.
@@ -232,9 +232,9 @@ namespace Admx1001.Source
                 Validate();
             }
             //Enables Auxiliary bits for SingleTone
-            Admx1001Spi.SpiWrite(0x0, 5);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 5);
             //There's a need to check that the current command has finished as we can't have priority check while data is being transferred
-            if (!Admx1001Spi.SpiWaitHigh(0x4, 4, 10)){
+            if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 4, 10)){
                 Log.AddMessage(MessageType.Error, 1, "Board is still busy, coherency issue");
                 throw new ArgumentException("Board is still busy, coherency issue");
             }
@@ -257,25 +257,25 @@ namespace Admx1001.Source
         {
             IsLoaded = true;
             uint temp;
-            Admx1001Spi.SpiRead(0x44, out temp);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedFrequencyLow, out temp);
             uint temp1;
-            Admx1001Spi.SpiRead(0x48, out temp1);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedFrequencyHigh, out temp1);
             frequency = ((ulong) temp1 << 32) / 1000000.0;
             frequency += temp / 1000000.0;
 
             magnitudeUnit = MagnitudeUnit.VRMS;
             uint temp3;
-            Admx1001Spi.SpiRead(0x40, out temp3);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedAmplitude, out temp3);
             magnitude = (double)temp3 / 1000000;
 
             uint temp2;
-            Admx1001Spi.SpiRead(0x4C, out temp2);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalCycles, out temp2);
             if (temp2 == UInt32.MaxValue)
                 cycles = 0;
             else
                 cycles = temp2;
 
-            Admx1001Spi.SpiRead(0x50, out  samples);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSamples, out  samples);
 
         }
         /// <summary>

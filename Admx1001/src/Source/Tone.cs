@@ -28,11 +28,11 @@ namespace Admx1001.Source
     {
       bool isLowDone = false;
 
-      Admx1001Spi.SpiWrite(0x00, 0x400);
-      Admx1001Spi.SpiWrite(0x00, 0x401);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0x400);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0x401);
 
       // Check for board busy status
-      if (!Admx1001Spi.SpiWaitLow(0x04, 0x04, 10))
+      if (!Admx1001Spi.SpiWaitLow((uint)FmcRegisterAddress.Status, 0x04, 10))
       {
         Log.AddMessage(MessageType.Error, 1, "Signal Generation Failed, board still busy");
         throw new ArgumentException("Signal Generation Failed, board still busy");
@@ -45,7 +45,7 @@ namespace Admx1001.Source
         Sdp.WaitMs(2000);
 
         IsContinuous = true;
-        if (!Admx1001Spi.SpiWaitHigh(0x04, 0x02, 10))
+        if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x02, 10))
         {
           Log.AddMessage(MessageType.Error, 1, "Signal Generation Failed");
           throw new ArgumentException("Signal Generation Failed");
@@ -65,7 +65,7 @@ namespace Admx1001.Source
         // Check for low generation state with multiple attempts
         for (int idx = 0; idx < 50; idx++)
         {
-          isLowDone = Admx1001Spi.SpiWaitLow(0x04, 0x02, 10);
+          isLowDone = Admx1001Spi.SpiWaitLow((uint)FmcRegisterAddress.Status, 0x02, 10);
 
           if (isLowDone == true)
           {
@@ -87,31 +87,31 @@ namespace Admx1001.Source
 
     protected static void ValidateWaveform()
     {
-      Admx1001Spi.SpiWrite(0x00, 0x03);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0x03);
 
       // Check if board is busy
-      if (!Admx1001Spi.SpiWaitHigh(0x04, 0x04, 10))
+      if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x04, 10))
       {
         Log.AddMessage(MessageType.Error, 1, "Validate enable failed");
         throw new ArgumentException("Validate enable failed");
       }
 
       // Check for amplitude valid
-      if (!Admx1001Spi.SpiWaitHigh(0x04, 0x10000, 1))
+      if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x10000, 1))
       {
         Log.AddMessage(MessageType.Error, 1, "Amplitude Invalid");
         throw new ArgumentException("Amplitude Invalid");
       }
 
       // Check for frequency valid
-      if (!Admx1001Spi.SpiWaitHigh(0x04, 0x20000, 1))
+      if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x20000, 1))
       {
         Log.AddMessage(MessageType.Error, 1, "Frequency Invalid");
         throw new ArgumentException("Frequency Invalid");
       }
 
       // Check for cycles valid
-      if (!Admx1001Spi.SpiWaitHigh(0x04, 0x40000, 1))
+      if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.Status, 0x40000, 1))
       {
         Log.AddMessage(MessageType.Error, 1, "Signal Cycles Invalid");
         throw new ArgumentException("Signal Cycles Invalid");        

@@ -236,9 +236,9 @@ namespace Admx1001.Source
       isValidated = true;
 
       uint regValue;
-      Admx1001Spi.SpiRead(0x248, out regValue);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGLength, out regValue);
       duration = regValue;
-      Admx1001Spi.SpiRead(0x24C, out cycles);
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGRepeat, out cycles);
 
       if (cycles == 0xFFFFFFFF)
       {

@@ -92,9 +92,9 @@ namespace Admx1001.Source
         {
             //Turn off AWG auxiliary bits
             uint temp = 0;
-            Admx1001Spi.SpiRead(0x240, out temp);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ExtendedControl, out temp);
            temp = ClearBit(temp, 0);
-           Admx1001Spi.SpiWrite(0x240, temp);
+           Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ExtendedControl, temp);
 
            //Turn off Multi-Prog Pins
            if (!Sdp.IsSdpS)
@@ -107,9 +107,9 @@ namespace Admx1001.Source
                 Admx1001Spi.RegisterRWLock.ReleaseMutex();
             }
            //Turn off global enable
-            Admx1001Spi.SpiRead(0x0, out temp);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.Control, out temp);
             temp = ClearBit(temp, 0);
-            Admx1001Spi.SpiWrite(0x0, temp);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, temp);
         }
     }
 }
