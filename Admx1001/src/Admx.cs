@@ -221,7 +221,7 @@ namespace Admx1001
 					throw new ArgumentException("None type profile cannot be saved");
 			}
 			Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ProfileID, profileID);
-			Sdp.WaitMs(100);
+			Sdp.WaitMs(Constants.MinorDelay);
 			Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint temp);
 			if(temp != profileID)
 			{
@@ -263,7 +263,7 @@ namespace Admx1001
             // could affect the Acquisitions persistency
 			uint lastProfileID = (uint)ProfileTable.ProfileNumber - 2;
 			Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ProfileID, lastProfileID);
-			Sdp.WaitMs(100);
+			Sdp.WaitMs(Constants.MinorDelay);
 			Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint temp);
 			if (temp != lastProfileID)
 			{

@@ -131,7 +131,7 @@ namespace Admx1001
 			var ready = false;
 			for(int i=0;i<1000;i++)
 			{
-				Sdp.WaitMs(500);
+				Sdp.WaitMs(Constants.PollingDelay);
 				ready = SpiWaitHigh(0x04, 0x04, 10);
 				if(ready) { break; }
 			}

@@ -135,7 +135,7 @@ namespace Admx1001
                 // Each id is written, read back after 100 ms and must match; a mismatch aborts the
                 // whole scan with an exception.
                 Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ProfileID, id);
-                WaitMs(100);
+                WaitMs(Constants.MinorDelay);
                 Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint readId);
                 if (readId != id)
                 {
@@ -160,7 +160,7 @@ namespace Admx1001
                     continue;
                 }
 
-                WaitMs(100);
+                WaitMs(Constants.MinorDelay);
                 // Register 92 decides the type. If bit 0 is clear the profile is a tone, split by
                 // bit 0x01 of register 4 into LowDistortion when high or SingleTone otherwise.
                 // Bits 0 and 2 both set give DualTone, and bit 0 alone gives DC. For example, 0x05
@@ -205,7 +205,7 @@ namespace Admx1001
             // Leaves the id register at count−2, one past the last scanned id, and checks that the
             // write took effect.
             Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ProfileID, lastProfileId);
-            WaitMs(100);
+            WaitMs(Constants.MinorDelay);
             Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint readLastId);
             if (readLastId != lastProfileId)
             {

@@ -432,7 +432,7 @@ namespace Admx1001.Acquisition
 
             //Stop capture, read out of capture data
             AcquisitionFpga.Write(FpgaRegisterAddress.AcquisitionSPIConfig, 0x41);
-            Sdp.WaitMs(100);
+            Sdp.WaitMs(Constants.MinorDelay);
             AcquisitionFpga.Write(FpgaRegisterAddress.AcquisitionSPIConfig, 0x20);
             AcquisitionFpga.Read(FpgaRegisterAddress.ReadExitContinuous);
             AcquisitionFpga.Read(FpgaRegisterAddress.ReadExitContinuous);
@@ -643,9 +643,9 @@ namespace Admx1001.Acquisition
 
             // assert Hard Reset
             AcquisitionFpga.Write(FpgaRegisterAddress.AdcControl, 0xC);
-            Sdp.WaitMs(100);
+            Sdp.WaitMs(Constants.MinorDelay);
             AcquisitionFpga.Write(FpgaRegisterAddress.AdcControl, 0x8);
-            Sdp.WaitMs(100);
+            Sdp.WaitMs(Constants.MinorDelay);
 
             // release Synchronous Reset
             AcquisitionFpga.Write(FpgaRegisterAddress.SynchronousReset, 0x83);
@@ -692,7 +692,7 @@ namespace Admx1001.Acquisition
 
             // deassert Synchronous Reset
             AcquisitionFpga.Write(FpgaRegisterAddress.SynchronousReset, 0x00);
-            Sdp.WaitMs(100);
+            Sdp.WaitMs(Constants.MinorDelay);
 
             // verify target Over Range Status to be 0
             AcquisitionFpga.Read(FpgaRegisterAddress.ReadMasterStatus);

@@ -27,7 +27,7 @@ namespace Admx1001.Source
         protected static void EnableAwg()
         {
             Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ExtendedControl, 0x01);     // Enable the AWG
-            Sdp.WaitMs(100);
+            Sdp.WaitMs(Constants.MinorDelay);
             // The AWG counts as enabled only when bit 0x01 of register 576 reads back high within
             // the polling limit.
             if (!Admx1001Spi.SpiWaitHigh((uint)FmcRegisterAddress.ExtendedControl, 0x01, 100))
@@ -59,7 +59,7 @@ namespace Admx1001.Source
         {
             Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0xB00);    //load & latch the Profile
             Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, 0xB01);
-            Sdp.WaitMs(100);
+            Sdp.WaitMs(Constants.MinorDelay);
             return true;
         }
         /// <summary>

@@ -48,7 +48,7 @@ namespace Admx1001.Source
 
       set
       {
-        if (value < 1000000)
+        if (value < Constants.MaximumCycles)
         {
           cycles = value;
           isValidated = false;
@@ -100,12 +100,12 @@ namespace Admx1001.Source
 
       set
       {
-        if (value > 1048576)
+        if (value > Constants.MaximumSamples)
         {
           throw new ArgumentException("Too many samples in input file");
         }
 
-        if (value < 32)
+        if (value < Constants.MinimumSamples)
         {
           throw new ArgumentException("No valid samples in input file");
         }
@@ -147,7 +147,7 @@ namespace Admx1001.Source
 
       for (int idx = 0; idx < samples; idx++)
       {
-        if (awgData[idx] > 5 || awgData[idx] < -5)
+        if (awgData[idx] > Constants.MaximumVoltageValue || awgData[idx] < Constants.MinimumVoltageValue)
         {
           throw new ArgumentException(string.Format("Input sample {0} is larger than voltage range", idx + 1));
         }

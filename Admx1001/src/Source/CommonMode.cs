@@ -39,7 +39,7 @@ namespace Admx1001.Source
             {
                 // The negated range test also rejects NaN; 2.5 itself throws, while 2.49 is
                 // stored.
-                if (!(value >= 0 && value < 2.5))
+                if (!(value >= Constants.MinimumCommonModeVolt && value < Constants.MaximumCommonModeVolt))
                 {
                     throw new ArgumentException(String.Format("Voltage {0} is out of range", value));
                 }

@@ -55,7 +55,7 @@ namespace Admx1001.Source
 
       set
       {
-        if (value <= 5 && value >= -5)
+        if (value <= Constants.MaximumVoltageValue && value >= Constants.MinimumVoltageValue)
         {
           magnitude = value;
           isValidated = false;
@@ -90,7 +90,7 @@ namespace Admx1001.Source
           cycles = 0;
           Log.AddMessage(MessageType.Status, 0, "");
         }
-        else if (rem <= 1048576 && rem >= 32)
+        else if (rem <= Constants.MaximumSamples && rem >= Constants.MinimumSamples)
         {
           duration = value;
           cycles = 10;
@@ -127,7 +127,7 @@ namespace Admx1001.Source
       const uint sampleRateFreqLsw = 250000;
       const uint sampleRateFreqMsw = 1000000000;
 
-      Sdp.WaitMs(100);
+      Sdp.WaitMs(Constants.MinorDelay);
 
       uint value = (uint)(int)(1e6 * magnitude / Math.Sqrt(2));
       Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedAmplitude, value);
@@ -140,7 +140,7 @@ namespace Admx1001.Source
       value = 1;
       Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyHigh, value);
 
-      Sdp.WaitMs(100);
+      Sdp.WaitMs(Constants.MinorDelay);
 
       if (duration == 0)
       {

@@ -18,11 +18,11 @@ namespace Admx1001.Source
     {
       isEnabled = false;
       this.MagnitudeUnit = MagnitudeUnit.VRMS;
-      magnitude = 1;
-      frequency = 1000;
+      magnitude = Constants.DefaultMagnitude;
+      frequency = Constants.DefaultFrequency;
       SecondaryMagnitudeUnit = MagnitudeUnit.VRMS;
-      secondaryMagnitude = 0.25;
-      secondaryFrequency = 7000;
+      secondaryMagnitude = Constants.DefaultSecondaryMagnitude;
+      secondaryFrequency = Constants.DefaultSecondaryFrequency;
       Cycles = 0;
     }
     #endregion
@@ -68,7 +68,7 @@ namespace Admx1001.Source
 
       set
       {
-        if (value >= 50 && value <= 40000)
+        if (value >= Constants.MinimumFrequency && value <= Constants.MaximumFrequency)
         {
           frequency = value;
           isValidated = false;
@@ -97,36 +97,36 @@ namespace Admx1001.Source
         double presetMagnitude = Tone.ConvertMag(magnitudeUnit, value);
         bool limitOk = false;
 
-        if (frequency >= 50 && frequency <= 10500)
+        if (frequency >= Constants.MinimumFrequency && frequency <= Constants.MaximumFrequency3)
         {
-          if (presetMagnitude >= 0.1 && presetMagnitude <= 3.5)
+          if (presetMagnitude >= Constants.MinimumMagnitude && presetMagnitude <= Constants.MaximumMagnitude)
           {
             magnitude = value;
             limitOk = true;
             Log.AddMessage(MessageType.Status, 0, "");
           }
         }
-        else if (frequency >= 50 && frequency <= 15500)
+        else if (frequency >= Constants.MinimumFrequency && frequency <= Constants.MaximumFrequency2)
         {
-          if (presetMagnitude >= 0.1 && presetMagnitude <= 2.5)
+          if (presetMagnitude >= Constants.MinimumMagnitude && presetMagnitude <= Constants.MaximumMagnitude1)
           {
             magnitude = value;
             limitOk = true;
             Log.AddMessage(MessageType.Status, 0, "");
           }
         }
-        else if (frequency >= 50 && frequency <= 20500)
+        else if (frequency >= Constants.MinimumFrequency && frequency <= Constants.MaximumFrequency1)
         {
-          if (presetMagnitude >= 0.1 && presetMagnitude <= 2)
+          if (presetMagnitude >= Constants.MinimumMagnitude && presetMagnitude <= Constants.MaximumMagnitude2)
           {
             magnitude = value;
             limitOk = true;
             Log.AddMessage(MessageType.Status, 0, "");
           }
         }
-        else if (frequency >= 50 && frequency <= 40000)
+        else if (frequency >= Constants.MinimumFrequency && frequency <= Constants.MaximumFrequency)
         {
-          if (presetMagnitude >= 0.1 && presetMagnitude <= 1)
+          if (presetMagnitude >= Constants.MinimumMagnitude && presetMagnitude <= Constants.MaximumMagnitude3)
           {
             magnitude = value;
             limitOk = true;
@@ -177,7 +177,7 @@ namespace Admx1001.Source
 
       set
       {
-        if (value >= 50 && value <= 40000)
+        if (value >= Constants.MinimumFrequency && value <= Constants.MaximumFrequency)
         {
           secondaryFrequency = value;
           isValidated = false;
@@ -206,36 +206,36 @@ namespace Admx1001.Source
         double presetMagnitude = Tone.ConvertMag(secondaryMagnitudeUnit, value);
         bool limitOk = false;
 
-        if (secondaryFrequency >= 50 && secondaryFrequency <= 10500)
+        if (secondaryFrequency >= Constants.MinimumFrequency && secondaryFrequency <= Constants.MaximumFrequency3)
         {
-          if (presetMagnitude >= 0.1 && presetMagnitude <= 3.5)
+          if (presetMagnitude >= Constants.MinimumMagnitude && presetMagnitude <= Constants.MaximumMagnitude)
           {
             secondaryMagnitude = value;
             limitOk = true;
             Log.AddMessage(MessageType.Status, 0, "");
           }
         }
-        else if (secondaryFrequency >= 50 && secondaryFrequency <= 15500)
+        else if (secondaryFrequency >= Constants.MinimumFrequency && secondaryFrequency <= Constants.MaximumFrequency2)
         {
-          if (presetMagnitude >= 0.1 && presetMagnitude <= 2.5)
+          if (presetMagnitude >= Constants.MinimumMagnitude && presetMagnitude <= Constants.MaximumMagnitude1)
           {
             secondaryMagnitude = value;
             limitOk = true;
             Log.AddMessage(MessageType.Status, 0, "");
           }
         }
-        else if (secondaryFrequency >= 50 && secondaryFrequency <= 20500)
+        else if (secondaryFrequency >= Constants.MinimumFrequency && secondaryFrequency <= Constants.MaximumFrequency1)
         {
-          if (presetMagnitude >= 0.1 && presetMagnitude <= 2)
+          if (presetMagnitude >= Constants.MinimumMagnitude && presetMagnitude <= Constants.MaximumMagnitude2)
           {
             secondaryMagnitude = value;
             limitOk = true;
             Log.AddMessage(MessageType.Status, 0, "");
           }
         }
-        else if (secondaryFrequency >= 50 && secondaryFrequency <= 40000)
+        else if (secondaryFrequency >= Constants.MinimumFrequency && secondaryFrequency <= Constants.MaximumFrequency)
         {
-          if (presetMagnitude >= 0.1 && presetMagnitude <= 1)
+          if (presetMagnitude >= Constants.MinimumMagnitude && presetMagnitude <= Constants.MaximumMagnitude3)
           {
             secondaryMagnitude = value;
             limitOk = true;
@@ -269,7 +269,7 @@ namespace Admx1001.Source
 
       set
       {
-        if (value < 1000000)
+        if (value < Constants.MaximumCycles)
         {
           cycles = value;
           isValidated = false;

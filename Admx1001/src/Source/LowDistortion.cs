@@ -19,8 +19,8 @@ namespace Admx1001.Source
       isEnabled = false;
       isValidated = false;
       magnitudeUnit = MagnitudeUnit.VRMS;
-      magnitude = 1;
-      frequency = 1000;
+      magnitude = Constants.DefaultMagnitude;
+      frequency = Constants.DefaultFrequency;
       Cycles = 0;
 
       singleTone = new SingleTone();
@@ -81,7 +81,7 @@ namespace Admx1001.Source
 
       set
       {
-        if (value >= 50 && value <= 20000)
+        if (value >= Constants.MinimumFrequency && value <= Constants.MaximumCalFrequency)
         {
           frequency = value;
           singleTone.Frequency = value;
@@ -109,7 +109,7 @@ namespace Admx1001.Source
       {
         double presetMagnitude = Tone.ConvertMag(magnitudeUnit, value);
 
-        if (presetMagnitude >= 0.4 && presetMagnitude <= 2.5)
+        if (presetMagnitude >= Constants.MinimumCalMagnitude && presetMagnitude <= Constants.MaximumMagnitude1)
         {
           magnitude = value;
           singleTone.Magnitude = magnitude;
@@ -135,7 +135,7 @@ namespace Admx1001.Source
 
       set
       {
-        if (value < 1000000)
+        if (value < Constants.MaximumCycles)
         {
           cycles = value;
           Log.AddMessage(MessageType.Status, 0, "");

@@ -298,7 +298,7 @@ namespace Admx1001.Source
                 return;
             }
             Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ProfileID, ProfileID);
-            Sdp.WaitMs(100);
+            Sdp.WaitMs(Constants.MinorDelay);
             Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint id);
             if (id != ProfileID)
             {
@@ -333,7 +333,7 @@ namespace Admx1001.Source
                 Log.AddMessage(MessageType.Error, 1, "Load failed");
                 throw new ArgumentException("Load failed");
             }
-            Sdp.WaitMs(100);
+            Sdp.WaitMs(Constants.MinorDelay);
             // A type outside the eight mapped ones only gets a "failed" log entry and no
             // exception.
             if (WaveformDictionary.ContainsKey(ProfileType))

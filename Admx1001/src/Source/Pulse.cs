@@ -68,7 +68,7 @@ namespace Admx1001.Source
             get { return firstLevel; }
             set
             {
-                if ((value <= 5) && (value >= -5))
+                if ((value <= Constants.MaximumVoltageValue) && (value >= Constants.MinimumVoltageValue))
                 {
                     firstLevel = value;
                     IsLoaded = false;
@@ -89,7 +89,7 @@ namespace Admx1001.Source
             get { return secondLevel; }
             set
             {
-                if ((value <= 5) && (value >= -5))
+                if ((value <= Constants.MaximumVoltageValue) && (value >= Constants.MinimumVoltageValue))
                 {
                     secondLevel = value;
                     IsLoaded = false;
@@ -109,7 +109,7 @@ namespace Admx1001.Source
         {
             get { return pulseDuration; }
             set {
-                if ((value <= totalDuration) && (value >= 32))
+                if ((value <= totalDuration) && (value >= Constants.MinimumSamples))
                 {
                     pulseDuration = value;
                     IsLoaded = false;
@@ -130,7 +130,7 @@ namespace Admx1001.Source
             get { return totalDuration; }
             set
             {
-                if ((value <= 1048576) && (value >= pulseDuration))
+                if ((value <= Constants.MaximumSamples) && (value >= pulseDuration))
                 {
                     totalDuration = value;
                     IsLoaded = false;
@@ -151,7 +151,7 @@ namespace Admx1001.Source
             get { return cycles; }
             set
             {
-                if ((value < 1000000))
+                if ((value < Constants.MaximumCycles))
                 {
                     cycles = value;
                     IsLoaded = false;

@@ -62,7 +62,7 @@ namespace Admx1001.Source
             get { return initialValue; }
             set
             {
-                if ((value <= finalValue) && (value >= -5))
+                if ((value <= finalValue) && (value >= Constants.MinimumVoltageValue))
                 {
                     initialValue = value;
                     IsLoaded = false;
@@ -83,7 +83,7 @@ namespace Admx1001.Source
             get { return finalValue; }
             set
             {
-                if ((value <= 5) && (value >= initialValue))
+                if ((value <= Constants.MaximumVoltageValue) && (value >= initialValue))
                 {
                    finalValue = value;
                     IsLoaded = false;
@@ -104,7 +104,7 @@ namespace Admx1001.Source
             get { return duration; }
             set
             {
-                if ((value <= 1048576) && (value >= 32))
+                if ((value <= Constants.MaximumSamples) && (value >= Constants.MinimumSamples))
                 {
                     duration = value;
                     IsLoaded = false;
@@ -122,7 +122,7 @@ namespace Admx1001.Source
             get { return cycles; }
             set
             {
-                if ((value < 1000000))
+                if ((value < Constants.MaximumCycles))
                 {
                     cycles = value;
                     IsLoaded = false;

@@ -28,8 +28,8 @@ namespace Admx1001.Source
         {
             IsChanged = false;
             MagnitudeUnit = MagnitudeUnit.VRMS;
-            magnitude = 1;
-            frequency = 1000;
+            magnitude = Constants.DefaultMagnitude;
+            frequency = Constants.DefaultFrequency;
             Cycles = 0;
         }
         /// <summary>
@@ -67,7 +67,7 @@ namespace Admx1001.Source
             set
             {
 
-                if ((value >= 50) && (value <= 40000))
+                if ((value >= Constants.MinimumFrequency) && (value <= Constants.MaximumFrequency))
                 {
                     frequency = value;
                     IsLoaded = false;
@@ -91,36 +91,36 @@ namespace Admx1001.Source
             {
                 double ConvMag = ConvertMag(magnitudeUnit, value);
                 Boolean DidIt = false;
-                if ((frequency >= 50) && (frequency <= 10500))
+                if ((frequency >= Constants.MinimumFrequency) && (frequency <= Constants.MaximumFrequency3))
                 {
-                    if ((ConvMag >= 0.1) && (ConvMag <= 3.5))
+                    if ((ConvMag >= Constants.MinimumMagnitude) && (ConvMag <= Constants.MaximumMagnitude))
                     {
                         magnitude = value;
                         DidIt = true;
                         Log.AddMessage(MessageType.Status, 0, "");
                     }
                 }
-                else if ((frequency >= 50) && (frequency <= 15500))
+                else if ((frequency >= Constants.MinimumFrequency) && (frequency <= Constants.MaximumFrequency2))
                 {
-                    if ((ConvMag >= 0.1) && (ConvMag <= 2.5))
+                    if ((ConvMag >= Constants.MinimumMagnitude) && (ConvMag <= Constants.MaximumMagnitude1))
                     {
                         magnitude = value;
                         DidIt = true;
                         Log.AddMessage(MessageType.Status, 0, "");
                     }
                 }
-                else if ((frequency >= 50) && (frequency <= 20500))
+                else if ((frequency >= Constants.MinimumFrequency) && (frequency <= Constants.MaximumFrequency1))
                 {
-                    if ((ConvMag >= 0.1) && (ConvMag <= 2.0))
+                    if ((ConvMag >= Constants.MinimumMagnitude) && (ConvMag <= Constants.MaximumMagnitude2))
                     {
                         magnitude = value;
                         DidIt = true;
                         Log.AddMessage(MessageType.Status, 0, "");
                     }
                 }
-                else if ((frequency >= 50) && (frequency <= 40000))
+                else if ((frequency >= Constants.MinimumFrequency) && (frequency <= Constants.MaximumFrequency))
                 {
-                    if ((ConvMag >= 0.1) && (ConvMag <= 1.0))
+                    if ((ConvMag >= Constants.MinimumMagnitude) && (ConvMag <= Constants.MaximumMagnitude3))
                     {
                         magnitude = value;
                         DidIt = true;
@@ -153,7 +153,7 @@ namespace Admx1001.Source
                     cycles = value;
                     Log.AddMessage(MessageType.Status, 0, "");
                 }
-                else if ((value <= 1000000) && (value >= 10))
+                else if ((value <= Constants.MaximumCycles) && (value >= Constants.MinimumCycles))
                 {
                     cycles = value;
                     Log.AddMessage(MessageType.Status, 0, "");

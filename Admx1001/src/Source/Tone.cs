@@ -72,7 +72,7 @@ namespace Admx1001.Source
             break;
           }
 
-          Sdp.WaitMs(500);
+          Sdp.WaitMs(Constants.PollingDelay);
         }
 
         base.Disable();

@@ -61,7 +61,7 @@ namespace Admx1001.Source
 
       set
       {
-        if (value <= medianValue && value >= -5)
+        if (value <= medianValue && value >= Constants.MinimumVoltageValue)
         {
           initialValue = value;
           isValidated = false;
@@ -87,7 +87,7 @@ namespace Admx1001.Source
 
       set
       {
-        if (value <= 5 && value >= initialValue)
+        if (value <= Constants.MaximumVoltageValue && value >= initialValue)
         {
           medianValue = value;
           isValidated = false;
@@ -113,7 +113,7 @@ namespace Admx1001.Source
 
       set
       {
-        if (value <= 1048576 && value >= 32)
+        if (value <= Constants.MaximumSamples && value >= Constants.MinimumSamples)
         {
           duration = value;
           isValidated = false;
@@ -139,7 +139,7 @@ namespace Admx1001.Source
 
       set
       {
-        if (value < 1000000)
+        if (value < Constants.MaximumCycles)
         {
           cycles = value;
           isValidated = false;
