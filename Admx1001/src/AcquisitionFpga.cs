@@ -9,7 +9,7 @@ namespace Admx1001
     {
         public static void Write(FpgaRegisterAddress address, uint data)
         {
-            Fpga.FpgaSpiWrite(address, (uint)data);
+            Fpga.FpgaSpiWrite(address, data);
             Log.AddMessage(MessageType.AcquisitionCommand, 1, string.Format("Write {0} to register address {1}", data.ToString("X"), address.ToString("X")));
         }
 

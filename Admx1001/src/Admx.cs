@@ -222,8 +222,8 @@ namespace Admx1001
 			}
 			Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ProfileID, profileID);
 			Sdp.WaitMs(Constants.MinorDelay);
-			Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint temp);
-			if(temp != profileID)
+			Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint readId);
+			if(readId != profileID)
 			{
 				Log.AddMessage(MessageType.Error, 1, "Profile ID not written");
 				throw new ArgumentException("Profile ID not written");
@@ -264,8 +264,8 @@ namespace Admx1001
 			uint lastProfileID = (uint)ProfileTable.ProfileNumber - 2;
 			Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ProfileID, lastProfileID);
 			Sdp.WaitMs(Constants.MinorDelay);
-			Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint temp);
-			if (temp != lastProfileID)
+			Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ProfileID, out uint readId);
+			if (readId != lastProfileID)
 			{
 				Log.AddMessage(MessageType.Error, 1, "Last Profile ID not written");
 				throw new ArgumentException("Last Profile ID not written");

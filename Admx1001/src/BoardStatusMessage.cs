@@ -95,8 +95,8 @@ namespace Admx1001
                             }
                             else if (taskType == TaskType.GenerateSignal)
                             {
-                                Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalType, out uint tonegenrecord);
-                                switch (tonegenrecord)
+                                Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalType, out uint signalType);
+                                switch (signalType)
                                 {
                                     case 0x00:
                                         if (newMessage)
@@ -135,8 +135,8 @@ namespace Admx1001
                             }
                             else if (taskType == TaskType.GenerateSignal)
                             {
-                                Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalType, out uint tonegenrecord);
-                                switch (tonegenrecord)
+                                Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalType, out uint signalType);
+                                switch (signalType)
                                 {
                                     case 0x00:
                                         if (newMessage)

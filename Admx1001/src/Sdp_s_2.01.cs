@@ -69,7 +69,7 @@ namespace Admx1001
 			int NumTransfers = 1;
 			UInt32[] DataWrite = new UInt32[1];
 			UInt32[] DataRead = new UInt32[1];
-			DataWrite[0] = (((uint)address & 0x3FFF) << 16) | (UInt32)(data & 0x0000FFFF);
+			DataWrite[0] = (((uint)address & 0x3FFF) << 16) | (data & 0x0000FFFF);
 			fpga.fpgaControl(DataWrite, NumTransfers, out DataRead);
 		}
 
@@ -83,7 +83,7 @@ namespace Admx1001
 			int NumTransfers = 1;
 			UInt32[] DataWrite = new UInt32[1];
 			UInt32[] DataRead = new UInt32[1];
-			DataWrite[0] = (UInt32)0x80000000 | (((uint)address & 0x3FFF) << 16);
+			DataWrite[0] = 0x80000000 | (((uint)address & 0x3FFF) << 16);
 			fpga.fpgaControl(DataWrite, NumTransfers, out DataRead);
 			DataRead[0] = DataRead[0] & 0x0000FFFF;
 			return DataRead[0];

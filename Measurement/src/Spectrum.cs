@@ -116,7 +116,7 @@ namespace Measurement
         {
             double[] sampleDataCopy = (double[])SampleData.Clone();
             GenerateAnalogWaveform(SampleData, SamplingRate);
-            PopulateWaveformMeasurments(sampleDataCopy);
+            PopulateWaveformMeasurements(sampleDataCopy);
             ApplyWindowing(sampleDataCopy, WindowingType);
 
             // To find out the FFT instantaneous magnitude
@@ -125,7 +125,7 @@ namespace Measurement
             if (addSamplesToAverage) { spectrum = MovingAverageSpectrum(spectrum); }
 
             GenerateSpectralWaveform(spectrum, SamplingRate);
-            PopulateSpectralMeasurments(spectrum, SamplingRate);
+            PopulateSpectralMeasurements(spectrum, SamplingRate);
 
             OnprocessSamplesCompleted(EventArgs.Empty);
         }
@@ -208,7 +208,7 @@ namespace Measurement
         /// <summary>
         /// Populating sample data measurement based on the processed values
         /// </summary>
-        void PopulateWaveformMeasurments(double[] samples)
+        void PopulateWaveformMeasurements(double[] samples)
         {
             maxValue = -12.603;
             minValue = 12.603;
@@ -241,63 +241,63 @@ namespace Measurement
         /// </summary>
         void GenerateSpectralWaveform(double[] data, int samplingRate)
         {
-            int _data_length_int = (data.Length + 1) / 2;
+            int binCount = (data.Length + 1) / 2;
             int i;
 
-            spectralWaveformFrequency = new double[_data_length_int];
-            spectralWaveform = new double[_data_length_int];
+            spectralWaveformFrequency = new double[binCount];
+            spectralWaveform = new double[binCount];
 
             switch (DisplayUnit)
             {
                 case MagUnit.VRMS:
-                    for (i = 0; i < _data_length_int; i++)
-                        spectralWaveform[i] = data[i] / (Math.Sqrt(2.0) * _data_length_int);
+                    for (i = 0; i < binCount; i++)
+                        spectralWaveform[i] = data[i] / (Math.Sqrt(2.0) * binCount);
                    
                     break;
                 case MagUnit.Vpp:
-                    for (i = 0; i < _data_length_int; i++)
-                        spectralWaveform[i] = data[i] * 2.0 / _data_length_int;
+                    for (i = 0; i < binCount; i++)
+                        spectralWaveform[i] = data[i] * 2.0 / binCount;
                    
                     break;
                 case MagUnit.Vp:
-                    for (i = 0; i < _data_length_int; i++)
-                        spectralWaveform[i] = data[i] / _data_length_int;
+                    for (i = 0; i < binCount; i++)
+                        spectralWaveform[i] = data[i] / binCount;
                  
                     break;
                 case MagUnit.dBV:
-                    for (i = 0; i < _data_length_int; i++)
-                        spectralWaveform[i] = 20 * Math.Log10(data[i] / (Math.Sqrt(2.0) * _data_length_int));
+                    for (i = 0; i < binCount; i++)
+                        spectralWaveform[i] = 20 * Math.Log10(data[i] / (Math.Sqrt(2.0) * binCount));
                   
                     break;
                 case MagUnit.dBFS:
-                    for (i = 0; i < _data_length_int; i++)
-                        spectralWaveform[i] = 20 * Math.Log10(data[i] / (_data_length_int * gainTable[GainMode]));
+                    for (i = 0; i < binCount; i++)
+                        spectralWaveform[i] = 20 * Math.Log10(data[i] / (binCount * gainTable[GainMode]));
                    
                     break;
                 default:
                     break;
             }
 
-            for (i = 0; i < _data_length_int; i++)
+            for (i = 0; i < binCount; i++)
             {
-                spectralWaveformFrequency[i] = i * ((double)samplingRate * 1000.0 / (double)data.Length);
+                spectralWaveformFrequency[i] = i * (samplingRate * 1000.0 / data.Length);
             }
         }
 
         /// <summary>
         /// Populating FFT data measurement based on the processed values
         /// </summary>
-        void PopulateSpectralMeasurments(double[] samples, int samplingRate)
+        void PopulateSpectralMeasurements(double[] samples, int samplingRate)
         {
             int k = 0;
             int posPeak = 0;
             double max = 0;
             int sampleSize = samples.Length;
             double noise = 0;
-            int not_signal = 0;
+            int noiseBinCount = 0;
             double noiseWithoutHarmonics;
-            double noise2 = 0;
-            double fundpow2 = 0;
+            double harmonicPower = 0;
+            double fundamentalPower = 0;
             int signalWidth = 5;
             int harmonic = 0;
 
@@ -310,36 +310,36 @@ namespace Measurement
                 }
             }
 
-            fundpow2 = Math.Pow(max, 2);
+            fundamentalPower = Math.Pow(max, 2);
 
             if ((posPeak - 1) >= 0)
             {
-                fundpow2 = fundpow2 + Math.Pow(samples[posPeak - 1], 2);
+                fundamentalPower = fundamentalPower + Math.Pow(samples[posPeak - 1], 2);
             }
 
             if ((posPeak + 1) < ((sampleSize / 2) + 1))
             {
-                fundpow2 = fundpow2 + Math.Pow(samples[posPeak + 1], 2);
+                fundamentalPower = fundamentalPower + Math.Pow(samples[posPeak + 1], 2);
             }
 
             if ((posPeak - 2) >= 0)
             {
-                fundpow2 = fundpow2 + Math.Pow(samples[(posPeak - 2) ], 2);
+                fundamentalPower = fundamentalPower + Math.Pow(samples[(posPeak - 2) ], 2);
             }
 
             if ((posPeak + 2) < ((sampleSize / 2) + 1))
             {
-                fundpow2 = fundpow2 + Math.Pow(samples[posPeak + 2], 2);
+                fundamentalPower = fundamentalPower + Math.Pow(samples[posPeak + 2], 2);
             }
 
             if ((posPeak - 3) >= 0)
             {
-                fundpow2 = fundpow2 + Math.Pow(samples[posPeak - 3], 2);
+                fundamentalPower = fundamentalPower + Math.Pow(samples[posPeak - 3], 2);
             }
 
             if ((posPeak + 3) < ((sampleSize / 2) + 1))
             {
-                fundpow2 = fundpow2 + Math.Pow(samples[posPeak + 3], 2);
+                fundamentalPower = fundamentalPower + Math.Pow(samples[posPeak + 3], 2);
             }
                         
             // Calculating noise data
@@ -348,7 +348,7 @@ namespace Measurement
                 if ((k > (posPeak + 3)) || (k < (posPeak - 3)))
                 {
                     noise = noise + Math.Pow(samples[k], 2);
-                    not_signal = not_signal + 1;
+                    noiseBinCount = noiseBinCount + 1;
                 }
             }
 
@@ -358,7 +358,7 @@ namespace Measurement
             {
                 if ((k > (posPeak + 3)) || (k < (posPeak - 3)))
                 {
-                    noise2 = noise2 + Math.Pow(samples[k], 2);
+                    harmonicPower = harmonicPower + Math.Pow(samples[k], 2);
                     harmonic = harmonic + 1;
                 }
 
@@ -366,27 +366,27 @@ namespace Measurement
             }
 
             // Subtracting harmonics from noise
-            noiseWithoutHarmonics = (noise - noise2);
+            noiseWithoutHarmonics = (noise - harmonicPower);
 
-            noise = Math.Sqrt(noise) / not_signal;
-            noiseWithoutHarmonics = Math.Sqrt(noiseWithoutHarmonics) / (not_signal - harmonic);
+            noise = Math.Sqrt(noise) / noiseBinCount;
+            noiseWithoutHarmonics = Math.Sqrt(noiseWithoutHarmonics) / (noiseBinCount - harmonic);
                           
-            fundpow2 = Math.Sqrt(fundpow2);
+            fundamentalPower = Math.Sqrt(fundamentalPower);
 
             if (harmonic != 0)
-                thd = -20.0 * Math.Log10(fundpow2 / (Math.Sqrt(noise2) / harmonic));
+                thd = -20.0 * Math.Log10(fundamentalPower / (Math.Sqrt(harmonicPower) / harmonic));
             else
                 thd = Int16.MaxValue;
 
-            fundamentalFrequency = (((double)samplingRate) * 1000.0) * posPeak / sampleSize;
+            fundamentalFrequency = samplingRate * 1000.0 * posPeak / sampleSize;
 
             if (noiseWithoutHarmonics != 0)
-                snr = 20.0 * Math.Log10(fundpow2 / noiseWithoutHarmonics);
+                snr = 20.0 * Math.Log10(fundamentalPower / noiseWithoutHarmonics);
             else
                 snr = Int16.MaxValue;
 
             if (noise != 0)
-                thdWithNoise = -20.0 * Math.Log10(fundpow2 / noise);
+                thdWithNoise = -20.0 * Math.Log10(fundamentalPower / noise);
             else
                 thdWithNoise = Int16.MaxValue;
         }

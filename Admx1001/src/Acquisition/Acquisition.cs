@@ -383,8 +383,8 @@ namespace Admx1001.Acquisition
         private double ConvertToDouble(uint value)
         {
             // if the number is 24bit 2's complement it needs to be sign extended
-            const double maxVal = (double)(1 << 23);
-            double result = (double)value;
+            const double maxVal = 1 << 23;
+            double result = value;
             if (result >= maxVal)
                 result -= Math.Pow(2, 24);
 

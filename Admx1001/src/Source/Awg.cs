@@ -204,9 +204,7 @@ namespace Admx1001.Source
     {
       isValidated = true;
 
-      uint regValue;
-      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGLength, out regValue);
-      samples = regValue;
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGLength, out samples);
       Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGRepeat, out cycles);
 
       if (cycles == 0xFFFFFFFF)

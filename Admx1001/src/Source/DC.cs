@@ -81,8 +81,7 @@ namespace Admx1001.Source
 
       set
       {
-        uint rem = value;
-        rem = rem / 10;
+        uint samples = value / 10;
 
         if (value == 0)
         {
@@ -90,7 +89,7 @@ namespace Admx1001.Source
           cycles = 0;
           Log.AddMessage(MessageType.Status, 0, "");
         }
-        else if (rem <= Constants.MaximumSamples && rem >= Constants.MinimumSamples)
+        else if (samples <= Constants.MaximumSamples && samples >= Constants.MinimumSamples)
         {
           duration = value;
           cycles = 10;
@@ -120,8 +119,7 @@ namespace Admx1001.Source
     #region Private methods
     private void WriteParams()
     {
-      uint sampleRate = duration;
-      sampleRate = sampleRate / 10;
+      uint samples = duration / 10;
 
       const uint reservedMask = 0xA13B8600;
       const uint sampleRateFreqLsw = 250000;
@@ -137,8 +135,7 @@ namespace Admx1001.Source
       Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedFrequencyHigh, 0x00);
       Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyLow, reservedMask);
 
-      value = 1;
-      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyHigh, value);
+      Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyHigh, 1);
 
       Sdp.WaitMs(Constants.MinorDelay);
 
@@ -150,7 +147,7 @@ namespace Admx1001.Source
       else
       {
         Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSignalCycles, 10);
-        Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSamples, sampleRate);
+        Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSamples, samples);
       }
 
       Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.TargetSampleRateLow, 0x40420F00);
@@ -212,8 +209,8 @@ namespace Admx1001.Source
       uint cycle;
       Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalCycles, out cycle);
 
-      uint sampleRate;
-      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSamples, out sampleRate);
+      uint samples;
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSamples, out samples);
 
       if (cycle == 0xFFFFFFFF)
       {
@@ -221,7 +218,7 @@ namespace Admx1001.Source
       }
       else
       {
-        duration = (uint)((ulong)cycle * sampleRate * 1000000 / 1000000);
+        duration = (uint)((ulong)cycle * samples * 1000000 / 1000000);
       }
     }
 

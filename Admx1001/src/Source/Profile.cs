@@ -18,7 +18,7 @@ namespace Admx1001.Source
         private SingleTone singleToneProfile;
         private LowDistortion lowDistortionProfile;
         private DualTone dualToneProfile;
-        private DC dCProfile;
+        private DC dcProfile;
         private Pulse pulseProfile;
         private Ramp rampProfile;
         private Triangle triangleProfile;
@@ -57,7 +57,7 @@ namespace Admx1001.Source
             {
                 { WaveformType.SingleTone, singleToneProfile },
                 { WaveformType.DualTone, dualToneProfile },
-                { WaveformType.DC, dCProfile },
+                { WaveformType.DC, dcProfile },
                 { WaveformType.LowDistortion , lowDistortionProfile},
                 { WaveformType.Pulse, pulseProfile },
                 { WaveformType.Ramp, rampProfile },
@@ -172,7 +172,7 @@ namespace Admx1001.Source
             {
                 if (profileType == WaveformType.DC)
                 {
-                    return dCProfile;
+                    return dcProfile;
                 }
                 else
                 {
@@ -183,7 +183,7 @@ namespace Admx1001.Source
             {
                 if (profileType == WaveformType.DC)
                 {
-                    dCProfile = value;
+                    dcProfile = value;
                     WaveformDictionary[profileType] = value;
                 }
             }
@@ -405,7 +405,7 @@ namespace Admx1001.Source
             // Duration. A zero becomes the text "Cont." and sets IsContinuous, and an unmapped
             // type gives 0 with empty text. For example, a SingleTone with Cycles 5 yields 5 and
             // "5".
-            bool invalidProflieType = false;
+            bool invalidProfileType = false;
             switch (ProfileType)
             {
                 case WaveformType.Ramp:
@@ -428,11 +428,11 @@ namespace Admx1001.Source
                     break;
                 default:
                     cyclesInt = 0;
-                    invalidProflieType = true;
+                    invalidProfileType = true;
                     break;
             }
 
-            if (invalidProflieType)
+            if (invalidProfileType)
             {
                 cycles = "";
             }

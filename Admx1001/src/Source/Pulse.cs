@@ -225,9 +225,7 @@ namespace Admx1001.Source
         public override void Load()
         {
             IsLoaded = true;
-            uint temp;
-            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGLength, out temp);
-            totalDuration = temp;
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGLength, out totalDuration);
             Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGRepeat, out cycles);
             if (cycles == UInt32.MaxValue)
                 cycles = 0;

@@ -151,7 +151,7 @@ namespace Admx1001.Source
             InitAwg(WaveformLength, cycles);
             for (int i = 0; i < WaveformLength; i++)
             {
-                AwgWrite(initialValue + (finalValue - initialValue) * ((double) i / (double) (WaveformLength - 1)));
+                AwgWrite(initialValue + (finalValue - initialValue) * ((double) i / (WaveformLength - 1)));
             }
         }
         /// <summary>
@@ -185,9 +185,7 @@ namespace Admx1001.Source
         public override void Load()
         {
             IsLoaded = true;
-            uint temp;
-            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGLength, out temp);
-            duration = temp;
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGLength, out duration);
             Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGRepeat, out cycles);
             if (cycles == UInt32.MaxValue)
                 cycles = 0;

@@ -89,41 +89,41 @@ namespace Admx1001.Source
             get { return (magnitude); }
             set
             {
-                double ConvMag = ConvertMag(magnitudeUnit, value);
-                Boolean DidIt = false;
+                double convertedMagnitude = ConvertMag(magnitudeUnit, value);
+                Boolean limitOk = false;
                 if ((frequency >= Constants.MinimumFrequency) && (frequency <= Constants.MaximumFrequency3))
                 {
-                    if ((ConvMag >= Constants.MinimumMagnitude) && (ConvMag <= Constants.MaximumMagnitude))
+                    if ((convertedMagnitude >= Constants.MinimumMagnitude) && (convertedMagnitude <= Constants.MaximumMagnitude))
                     {
                         magnitude = value;
-                        DidIt = true;
+                        limitOk = true;
                         Log.AddMessage(MessageType.Status, 0, "");
                     }
                 }
                 else if ((frequency >= Constants.MinimumFrequency) && (frequency <= Constants.MaximumFrequency2))
                 {
-                    if ((ConvMag >= Constants.MinimumMagnitude) && (ConvMag <= Constants.MaximumMagnitude1))
+                    if ((convertedMagnitude >= Constants.MinimumMagnitude) && (convertedMagnitude <= Constants.MaximumMagnitude1))
                     {
                         magnitude = value;
-                        DidIt = true;
+                        limitOk = true;
                         Log.AddMessage(MessageType.Status, 0, "");
                     }
                 }
                 else if ((frequency >= Constants.MinimumFrequency) && (frequency <= Constants.MaximumFrequency1))
                 {
-                    if ((ConvMag >= Constants.MinimumMagnitude) && (ConvMag <= Constants.MaximumMagnitude2))
+                    if ((convertedMagnitude >= Constants.MinimumMagnitude) && (convertedMagnitude <= Constants.MaximumMagnitude2))
                     {
                         magnitude = value;
-                        DidIt = true;
+                        limitOk = true;
                         Log.AddMessage(MessageType.Status, 0, "");
                     }
                 }
                 else if ((frequency >= Constants.MinimumFrequency) && (frequency <= Constants.MaximumFrequency))
                 {
-                    if ((ConvMag >= Constants.MinimumMagnitude) && (ConvMag <= Constants.MaximumMagnitude3))
+                    if ((convertedMagnitude >= Constants.MinimumMagnitude) && (convertedMagnitude <= Constants.MaximumMagnitude3))
                     {
                         magnitude = value;
-                        DidIt = true;
+                        limitOk = true;
                         Log.AddMessage(MessageType.Status, 0, "");
                     }
                 }
@@ -132,7 +132,7 @@ namespace Admx1001.Source
                     Log.AddMessage(MessageType.Error, 0, String.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
                     throw new ArgumentException(String.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
                 }
-                if (!DidIt)
+                if (!limitOk)
                 {
                     Log.AddMessage(MessageType.Error, 0, String.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
                     throw new ArgumentException(String.Format("Frequency = {0} and Magnitude = {1} is out of range", frequency, value));
@@ -177,8 +177,8 @@ namespace Admx1001.Source
         {
             get
             {
-                double ConvMag = ConvertMag(magnitudeUnit, magnitude);
-                return (uint)(1000000 * ConvMag);
+                double convertedMagnitude = ConvertMag(magnitudeUnit, magnitude);
+                return (uint)(1000000 * convertedMagnitude);
             }
         }
         /// <summary>
@@ -195,17 +195,13 @@ namespace Admx1001.Source
         /// </summary>
         private void WriteParams()
         {
-            uint temp = 0xa13b8600;
-            uint temp1 = 250000;
-
             //Set up SPI of the SingleTone
             Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedAmplitude, ReqAmp) ;
-            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryAmplitude, temp1);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryAmplitude, 250000);
             Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedFrequencyLow, ReqFreqLow);
             Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedFrequencyHigh, ReqFreqHigh);
-            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyLow, temp);
-            temp = 1;
-            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyHigh, temp);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyLow, 0xa13b8600);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSecondaryFrequencyHigh, 1);
             if (cycles == 0)
                 Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.RequestedSignalCycles, UInt32.MaxValue);
             else
@@ -256,24 +252,24 @@ namespace Admx1001.Source
         public override void Load()
         {
             IsLoaded = true;
-            uint temp;
-            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedFrequencyLow, out temp);
-            uint temp1;
-            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedFrequencyHigh, out temp1);
-            frequency = ((ulong) temp1 << 32) / 1000000.0;
-            frequency += temp / 1000000.0;
+            uint freqLow;
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedFrequencyLow, out freqLow);
+            uint freqHigh;
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedFrequencyHigh, out freqHigh);
+            frequency = ((ulong) freqHigh << 32) / 1000000.0;
+            frequency += freqLow / 1000000.0;
 
             magnitudeUnit = MagnitudeUnit.VRMS;
-            uint temp3;
-            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedAmplitude, out temp3);
-            magnitude = (double)temp3 / 1000000;
+            uint amp;
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedAmplitude, out amp);
+            magnitude = (double)amp / 1000000;
 
-            uint temp2;
-            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalCycles, out temp2);
-            if (temp2 == UInt32.MaxValue)
+            uint cycle;
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSignalCycles, out cycle);
+            if (cycle == UInt32.MaxValue)
                 cycles = 0;
             else
-                cycles = temp2;
+                cycles = cycle;
 
             Admx1001Spi.SpiRead((uint)FmcRegisterAddress.RequestedSamples, out  samples);
 
@@ -291,8 +287,8 @@ namespace Admx1001.Source
         /// </summary>
         public override void GetProfileParams(out string Param1, out string Param2, out string Param3, out string Param4)
         {
-            double ConvMag = ConvertMag(MagnitudeUnit, Magnitude);
-            Param1 = Math.Round(ConvMag, 6).ToString();
+            double convertedMagnitude = ConvertMag(MagnitudeUnit, Magnitude);
+            Param1 = Math.Round(convertedMagnitude, 6).ToString();
             Param2 = Frequency.ToString();
             Param3 = "";
             Param4 = "";

@@ -235,9 +235,7 @@ namespace Admx1001.Source
     {
       isValidated = true;
 
-      uint regValue;
-      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGLength, out regValue);
-      duration = regValue;
+      Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGLength, out duration);
       Admx1001Spi.SpiRead((uint)FmcRegisterAddress.AWGRepeat, out cycles);
 
       if (cycles == 0xFFFFFFFF)

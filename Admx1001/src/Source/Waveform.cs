@@ -52,15 +52,15 @@ namespace Admx1001.Source
         /// </summary>
         protected static void InitGeneration()
         {
-            uint temp;
+            uint commonModeWord;
 
             //Setup common-mode voltage
-            temp = (UInt32) ((CommonMode.volt * 0x10000)/2.5);
+            commonModeWord = (UInt32) ((CommonMode.volt * 0x10000)/2.5);
             if (!Sdp.IsSdpS)
             {
                 Admx1001Spi.RegisterRWLock.WaitOne();
-                Fpga.FpgaSpiWrite(FpgaRegisterAddress.FMCDataLow, ((temp & 0xfff) << 4));
-                Fpga.FpgaSpiWrite(FpgaRegisterAddress.FMCDataHigh, 0x30 + (temp >> 12));
+                Fpga.FpgaSpiWrite(FpgaRegisterAddress.FMCDataLow, ((commonModeWord & 0xfff) << 4));
+                Fpga.FpgaSpiWrite(FpgaRegisterAddress.FMCDataHigh, 0x30 + (commonModeWord >> 12));
                 Fpga.FpgaSpiWrite(FpgaRegisterAddress.FMCCommand, 0x10);
                 Fpga.FpgaSpiWaitLow(FpgaRegisterAddress.FMCCommand, 4, 10);
                 Admx1001Spi.RegisterRWLock.ReleaseMutex();
@@ -91,10 +91,10 @@ namespace Admx1001.Source
         public virtual void Disable()
         {
             //Turn off AWG auxiliary bits
-            uint temp = 0;
-            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ExtendedControl, out temp);
-           temp = ClearBit(temp, 0);
-           Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ExtendedControl, temp);
+            uint control = 0;
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.ExtendedControl, out control);
+           control = ClearBit(control, 0);
+           Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.ExtendedControl, control);
 
            //Turn off Multi-Prog Pins
            if (!Sdp.IsSdpS)
@@ -107,9 +107,9 @@ namespace Admx1001.Source
                 Admx1001Spi.RegisterRWLock.ReleaseMutex();
             }
            //Turn off global enable
-            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.Control, out temp);
-            temp = ClearBit(temp, 0);
-            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, temp);
+            Admx1001Spi.SpiRead((uint)FmcRegisterAddress.Control, out control);
+            control = ClearBit(control, 0);
+            Admx1001Spi.SpiWrite((uint)FmcRegisterAddress.Control, control);
         }
     }
 }
