@@ -218,7 +218,7 @@ namespace Admx1001.Source
       }
       else
       {
-        duration = (uint)((ulong)cycle * samples * 1000000 / 1000000);
+        duration = cycle * samples;
       }
     }
 
